@@ -1,0 +1,11 @@
+namespace Dradario.Bribera.Integration.Visma.Service.Data
+{
+    /// <summary>
+    /// Values fixed at 0 and 1. Keep them if they are stored.
+    /// </summary>
+    public enum ZNoteArticleType
+    {
+        Article = 0,
+        Text = 1
+    }
+}
