@@ -49,22 +49,22 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			VismaArticles= new ArticleDictionary();
 			// Each step checks the desired service state so a stop request ends loading early.
 			// LastUpdated then stays old, so the next validation retries the load.
-			if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+			if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             log.Info("Loading data from Visma into Data Cache.");
 			var connector = Connector.Connect();
-			if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+			if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             VismaGroups = connector.GetVismaGroups();
             log.Debug(String.Format("Loaded {0} VismaGroups entries from Visma.", VismaGroups.Count));
-			if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+			if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             VismaUnits = connector.GetVismaUnits();
 			log.Debug(String.Format("Loaded {0} VismaUnits entries from Visma.", VismaUnits.Count));
-			if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+			if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             VismaAccounts = connector.GetVismaAccounts();
 			log.Debug(String.Format("Loaded {0} VismaAccounts entries from Visma.", VismaAccounts.Count));
-			if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+			if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             VismaPriceList = connector.GetVismaPriceLists();
 			log.Debug(String.Format("Loaded {0} VismaPriceList entries from Visma.", VismaPriceList.Count));
-            if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             WayOfPayments = connector.GetVismaWayOfPayment();
 		    log.Debug(String.Format("Loaded {0} VismaWayOfPayment entries from Visma.", WayOfPayments.Count));
 			// Article entries resolve accounts, groups and units through these static references,
@@ -75,7 +75,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 			foreach (VismaPriceListEntry priceListEntry in VismaPriceList.Values)
 			{
-				if (ServiceEmployer.DesiredServiceState != ServiceControlStatus.RunSet) return;
+				if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
                 log.Info("Loading articles for price list " + priceListEntry);
                 // The same dictionary is passed through each price list so articles accumulate
                 // across lists.

@@ -58,7 +58,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
             // The connection is opened only while the service may continue. While it is stopping,
             // the instance comes back in whatever state it is in.
-            if (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
                 con.ValidateConnection();
 
             return con;
@@ -432,7 +432,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 //Hämtar hem artikeln
                 articles.Add(GetArticle(pData, PriceList.Id, PriceList.VatIncluded));
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -475,7 +475,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 list.Add(entry);
                 log.Debug(string.Format("Loaded VismaWayOfPaymentDictionary: [{0}]", entry.ToString()));
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -529,7 +529,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                     // Ends the loop after this pass. The row that triggered it is not added.
                     moreTodo = false;
                 }
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MovePrevious(pData) && moreTodo != false);
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo != false);
 
             CloseDB(pData);
 
@@ -570,7 +570,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 }
 
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MovePrevious(pData) && moreTodo != false);
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo != false);
 
             CloseDB(pData);
 
@@ -680,7 +680,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                     log.Error("Unable to parse date string.");
                 }
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData) && artnrTmp.Trim().ToLower() == artNum.Trim().ToLower());
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData) && artnrTmp.Trim().ToLower() == artNum.Trim().ToLower());
 
             CloseDB(pData);
 
@@ -737,7 +737,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 groups.Add(entry);
                 log.Debug(string.Format("Loaded GroupDictionary: [{0}]", entry.ToString()));
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -779,7 +779,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 list.Add(entry);
                 log.Debug(string.Format("Loaded VismaUnitEntry: [{0}]", entry.ToString()));
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -823,7 +823,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
                 list.Add(entry);
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -871,7 +871,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
                 list.Add(entry);
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.OKtoContinue && MoveNext(pData));
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MoveNext(pData));
 
             CloseDB(pData);
 
@@ -1020,7 +1020,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 foreach (var entry in note.ArticleList)
                 {
                     //the article
-                    if (entry.Type == NotationArticleType.Product)
+                    if (entry.Type == NotationArticleType.Article)
                     {
                         // Rows are written through the handle of slot rowNum, not through pData.
                         int articleRow = Api.AdkGetDataRow(articleRows, rowNum);
@@ -1216,7 +1216,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
             // Only product rows are checked, and every missing article is listed, one per line.
             foreach (var entry in note.ArticleList)
             {
-                if (entry.Type == NotationArticleType.Product)
+                if (entry.Type == NotationArticleType.Article)
                 {
                     // Checked with the trimmed article number.
                     if(!Cache.IsArticleValid(entry.ArticleNumber.Trim()))
@@ -1610,7 +1610,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
             tmpErr = Api.AdkSetStr(pData, 67, ref barcode);
             VerifyError(tmpErr, string.Format("Error while setting barcode to [{0}].", barcode), pData);
 
-            tmpErr = Api.AdkSetDouble(pData, 39, cost);
+            tmpErr = Api.AdkSetDouble(pData, 46, cost);
             VerifyError(tmpErr, string.Format("Error while setting purchase price to [{0}].", cost), pData);
 
             tmpErr = Api.AdkSetDouble(pData, 45, forsCost);

@@ -64,25 +64,25 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 throw new Exception("Cannot bind service to " + host + ". Application will terminate. Error: " + ex.Message);
             }
 
-            Dradario.Bribera.Integration.Visma.Visma.VismaObj = new Dradario.Bribera.Integration.Visma.Visma(this.sharedData);
+            Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj = new Dradario.Bribera.Integration.Visma.Service.Visma(this.sharedData);
 
             try
             {
-                Dradario.Bribera.Integration.Visma.Visma.VismaObj.Connect();
+                Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj.Connect();
             }
             catch (Exception)
             {
                 sh.Close();
             }
 
-            while (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+            while (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 Thread.Sleep(1000);
             }
 
             sh.Close();
 
-            Dradario.Bribera.Integration.Visma.Visma.VismaObj.Disconnect();
+            Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj.Disconnect();
 
             Connector connector = Connector.Connect();
             connector.Disconnect();

@@ -31,7 +31,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public override void DoWork()
         {
-            while (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+            while (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 //Update cache.
                 Cache.ValidateCache(false);
@@ -50,7 +50,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
                 foreach (var file in importStatus.Data.Files)
                 {
-                    if (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+                    if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
                     {
                         log.Info(string.Format("Starting to import file [{0}].", file.Filename));
                         try

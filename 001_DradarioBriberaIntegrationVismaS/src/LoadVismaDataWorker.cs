@@ -28,20 +28,20 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public override void DoWork()
         {
-            while (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+            while (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 VismaExport vismaExport = new VismaExport(this.sharedData.Config);
 
                 vismaExport.ApplyAccountTranslation();
 
-                if (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+                if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
                 {
                     Cache.ValidateCache(false);
                 }
 
                 Thread.Sleep(1000);
 
-                if (ServiceEmployer.DesiredServiceState == SimpleNamedState.Started)
+                if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
                 {
                     bool savedOk = false;
                     int saveTried = 0;

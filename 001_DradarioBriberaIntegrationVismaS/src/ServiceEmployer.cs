@@ -99,6 +99,12 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 dataServiceWorkerThread.Join();
             }
 
+            if (sharedData.Config.EnableCentralIntegration)
+            {
+                centralIntegrationWorker.RequestStop();
+                centralIntegrationWorkerThread.Join();
+            }
+
             log.Debug("All clear, everything has been stopped now.");
         }
 

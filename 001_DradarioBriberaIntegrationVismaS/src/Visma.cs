@@ -593,12 +593,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkUpdate(invoiceData);
 			CheckForErrors("AdkUpdate");
 
-			// error is overwritten by the second delete, so CheckForErrors sees only the result of
-			// the invoice delete.
-			error = Api.AdkDeleteStruct(orderData);
-			error = Api.AdkDeleteStruct(invoiceData);
-			this.CheckForErrors("deleteStruct");
-
 			log.Debug("CreateOrderNote\n" + result.ToString());
 			return result;
 		}
@@ -828,7 +822,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 						TotalPriceExlVat = articleTotalPriceExlVat,
 						Discount = discount,
 						DeliveredQuantity = articleDeliverQuantity,
-						DiscountType = (discountType == 1 ? DiscountTypeEnum.PercentageBased : DiscountTypeEnum.PriceBased),
+						DiscountType = (discountType == 1 ? DiscountTypeEnum.Percent : DiscountTypeEnum.Amount),
 						Vat = vatPercentageDictionary[vatString],
 						VatIncluded = result.Entry.IncludeVatOnAllArticles,
 						RowNumber = r
@@ -846,7 +840,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		public OrderAddResult OrderAdd(Order newOrder)
 		{
 			OrderAddResult result = new OrderAddResult();
-			result.Status = ResultStatusEnum.Success;
+			result.Status = ResultStatusEnum.Ok;
 			result.Message = "";
 
 			// The customer's price list decides whether VAT-included or VAT-excluded prices are
@@ -997,6 +991,148 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 			log.Debug("OrderAdd\n" + result.ToString());
 
+			return result;
+		}
+		/// <summary>
+		/// Gets the numbers of the articles whose number, name or barcode match the regular
+		/// expression; an empty text gives every article.
+		/// </summary>
+		public QueryResult ArticleQuery(string queryString)
+		{
+			log.Debug("ArticleQuery called with queryString: " + queryString);
+			return QueryKeys(articleData, queryString, 1, 67);
+		}
+
+		/// <summary>
+		/// Gets the numbers of the invoices and delivery notes whose number, customer number or
+		/// customer name match the regular expression; an empty text gives every note.
+		/// </summary>
+		public QueryResult NoteQuery(string queryString)
+		{
+			log.Debug("NoteQuery called with queryString: " + queryString);
+			return QueryKeys(invoiceData, queryString, 14, 15);
+		}
+
+		/// <summary>
+		/// Gets an invoice or delivery note with its customer, date, text and article rows.
+		/// </summary>
+		public NoteGetResult NoteGet(string noteNumber)
+		{
+			log.Debug("NoteGet called with noteNumber: " + noteNumber);
+			NoteGetResult result = new NoteGetResult();
+			double noteNumberLocal = 0;
+			double.TryParse(noteNumber, out noteNumberLocal);
+			Api.AdkSetDouble(invoiceData, 0, noteNumberLocal);
+			error = Api.AdkFind(invoiceData);
+			if (Failed(result))
+			{
+				return result;
+			}
+			string customerNumberValue = new string(' ', 16);
+			Api.AdkGetStr(invoiceData, 14, ref customerNumberValue, 16);
+			string textValue = new string(' ', 60);
+			Api.AdkGetStr(invoiceData, 28, ref textValue, 60);
+			int i_date = 0;
+			string s_date = new string(' ', 11);
+			Api.AdkGetDate(invoiceData, 8, ref i_date);
+			Api.AdkLongToDate(i_date, ref s_date, 11);
+			result.Entry = new Note { CustomerId = customerNumberValue, Text = textValue, NoteTime = Convert.ToDateTime(s_date), Items = new List<Item>() };
+
+			double numberOfRows = 0;
+			Api.AdkGetDouble(invoiceData, 104, ref numberOfRows);
+			int tmpRow = 0;
+			for (int r = 0; r < numberOfRows; r++)
+			{
+				Api.AdkGetData(invoiceData, 103, r, ref tmpRow);
+				String articleNumber1 = new String(' ', 16);
+				Api.AdkGetStr(tmpRow, 0, ref articleNumber1, 16);
+				String articleText = new String(' ', 60);
+				Api.AdkGetStr(tmpRow, 14, ref articleText, 60);
+				double articleQuantity = 0;
+				Api.AdkGetDouble(tmpRow, 3, ref articleQuantity);
+				double discount = 0;
+				Api.AdkGetDouble(tmpRow, 7, ref discount);
+				if (articleNumber1 != "")
+				{
+					result.Entry.Items.Add(new Item { ArticleNumber = articleNumber1, ArticleText = articleText, Quantity = articleQuantity, Discount = discount, RowNumber = r });
+				}
+			}
+			log.Debug("NoteGet\n" + result.ToString());
+			return result;
+		}
+
+		/// <summary>
+		/// Creates a new invoice or delivery note for the customer, dated today, with the note's
+		/// text and one row for each item, and returns its Visma number.
+		/// </summary>
+		public NoteAddResult NoteAdd(Note newNote)
+		{
+			NoteAddResult result = new NoteAddResult();
+			bool vatIncluded = VatIncludedForCustomer(newNote.CustomerId);
+
+			int currentNote = Api.AdkCreateData(6);
+			string customerNumberTemp = newNote.CustomerId;
+			error = Api.AdkSetStr(currentNote, 14, ref customerNumberTemp);
+			string noteType = DataJunction.ServiceConfig.VismaImportAsInvoice ? "F" : "N";
+			error = Api.AdkSetStr(currentNote, 13, ref noteType);
+			string noteText = newNote.Text ?? "";
+			error = Api.AdkSetStr(currentNote, 28, ref noteText);
+			int noteDate = 0;
+			string noteDateString = string.Format("{0:yyyy-MM-dd}", DateTime.Now);
+			error = Api.AdkDateToLong(ref noteDateString, ref noteDate);
+			error = Api.AdkSetDate(currentNote, 8, noteDate);
+
+			int rows = Api.AdkCreateDataRow(7, newNote.Items.Count);
+			for (int r = 0; r < newNote.Items.Count; r++)
+			{
+				Item row = newNote.Items[r];
+				int currentRow = Api.AdkGetDataRow(rows, r);
+				string currentArticleNumber = row.ArticleNumber;
+				error = Api.AdkSetStr(currentRow, 0, ref currentArticleNumber);
+				CheckForErrors("artNum: [" + currentArticleNumber + "]");
+				error = Api.AdkSetDouble(currentRow, 3, row.Quantity);
+				error = Api.AdkSetDouble(currentRow, 2, row.Quantity);
+				error = Api.AdkSetDouble(currentRow, 5, Math.Round(vatIncluded ? row.TotalPriceIncVat : row.TotalPriceExlVat, 2));
+				CheckForErrors("price");
+			}
+			error = Api.AdkSetData(currentNote, 103, rows);
+			CheckForErrors("setRows");
+			error = Api.AdkSetDouble(currentNote, 104, newNote.Items.Count);
+			CheckForErrors("nRows");
+
+			error = Api.AdkAdd(currentNote);
+			if (!Failed(result))
+			{
+				double noteNumberResult = 0.0;
+				Api.AdkGetDouble(currentNote, 0, ref noteNumberResult);
+				result.NoteId = noteNumberResult.ToString();
+			}
+			Api.AdkDeleteStruct(currentNote);
+
+			log.Debug("NoteAdd\n" + result.ToString());
+			return result;
+		}
+
+		/// <summary>
+		/// Marks the order delivered and returns its number.
+		/// </summary>
+		public OrderDeliveredResult OrderDelivered(string orderNumber)
+		{
+			log.Debug("OrderDelivered called with orderNumber: " + orderNumber);
+			OrderDeliveredResult result = new OrderDeliveredResult();
+			double orderNumberLocal = 0;
+			double.TryParse(orderNumber, out orderNumberLocal);
+			Api.AdkSetDouble(orderData, 0, orderNumberLocal);
+			error = Api.AdkFind(orderData);
+			if (error.lRc == 0)
+			{
+				error = Api.AdkSetBool(orderData, 10, 1);
+				error = Api.AdkUpdate(orderData);
+			}
+			if (!Failed(result))
+			{
+				result.OrderId = orderNumberLocal.ToString();
+			}
 			return result;
 		}
 		#endregion Public visma api methods
@@ -1219,6 +1355,59 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				log.Debug("Retrieved acount list of #" + accounts.Keys.Count() + " entries.");
 			}
 
+		}
+
+		/// <summary>
+		/// Walks every record of the handle and lists the key of each one whose key or text fields
+		/// match the regular expression, ignoring case. An empty text lists them all.
+		/// </summary>
+		private QueryResult QueryKeys(int pData, string queryString, params int[] textFields)
+		{
+			QueryResult result = new QueryResult();
+			Regex queryRegex = new Regex(queryString, RegexOptions.IgnoreCase);
+			for (error = Api.AdkFirst(pData); error.lRc == 0; error = Api.AdkNext(pData))
+			{
+				string key = new string(' ', 16);
+				if (pData == invoiceData)
+				{
+					double number = 0;
+					Api.AdkGetDouble(pData, 0, ref number);
+					key = number.ToString();
+				}
+				else
+				{
+					Api.AdkGetStr(pData, 0, ref key, 16);
+				}
+				bool match = queryString == String.Empty || queryRegex.IsMatch(key) || textFields.Any(field =>
+				{
+					string value = new string(' ', 50);
+					Api.AdkGetStr(pData, field, ref value, 50);
+					return queryRegex.IsMatch(value);
+				});
+				if (match)
+				{
+					result.ResultList.Add(key);
+				}
+			}
+			log.Debug("Retrieved list of #" + result.ResultList.Count + " entries.");
+			return result;
+		}
+
+		/// <summary>
+		/// When the last Adk call failed, sets Error and Visma's text on the result and returns true.
+		/// </summary>
+		private bool Failed(Result result)
+		{
+			if (error.lRc == 0)
+			{
+				return false;
+			}
+			string z = new string(' ', 200);
+			Api.AdkGetErrorText(ref error, 0, ref z, 200);
+			log.Debug("Visma error: " + z);
+			result.Status = ResultStatusEnum.Error;
+			result.Message = z;
+			return true;
 		}
 
 		private void CheckForErrors()

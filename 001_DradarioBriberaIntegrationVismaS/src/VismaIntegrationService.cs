@@ -22,8 +22,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public ServiceLibrary.QueryResult ArticleQuery(string text)
         {
-            // Callers get null rather than an empty result, so they must handle null.
-            return null;
+            log.Debug("ArticleQuery: " + text);
+
+            return Visma.VismaObj.ArticleQuery(text);
         }
 
         public ServiceLibrary.ArticleGetResult ArticleGet(string articleNumber)
@@ -49,56 +50,23 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public ServiceLibrary.QueryResult NoteQuery(string text)
         {
-            // A fixed answer that ignores the search text.
-            ServiceLibrary.QueryResult res = new QueryResult()
-            {
-                Status = ResultStatusEnum.Ok,
-                Message = "Ok",
-                ResultList = new List<string>()
-            };
+            log.Debug("NoteQuery: " + text);
 
-            res.ResultList.Add("5");
-            res.ResultList.Add("6");
-
-            return res;
+            return Visma.VismaObj.NoteQuery(text);
         }
 
         public ServiceLibrary.NoteGetResult NoteGet(string noteNumber)
         {
-            // NoteTime is the server's local time at each call, so repeated calls return different
-            // times.
-            Note note = new Note()
-            {
-                CustomerId = "1",
-                NoteTime = DateTime.Now,
-                Text = "Note 1",
-                Items = new List<Item>()
-            };
+            log.Debug("NoteGet: " + noteNumber);
 
-            note.Items.Add(new Item()
-            {
-                ArticleNumber = "a1",
-                Discount = 0.0,
-                Quantity = 2.0,
-                TotalPriceExlVat = 12.5
-            });
-
-            return new NoteGetResult()
-            {
-                Entry = note,
-                Message = "Ok",
-                Status = ResultStatusEnum.Ok
-            };
+            return Visma.VismaObj.NoteGet(noteNumber);
         }
 
         public ServiceLibrary.NoteAddResult NoteAdd(Note note)
         {
-            return new NoteAddResult()
-            {
-                Status = ResultStatusEnum.Ok,
-                Message = "OK",
-                NoteId = "100"
-            };
+            log.Debug("NoteAdd: " + note.ToString());
+
+            return Visma.VismaObj.NoteAdd(note);
         }
 
         public ServiceLibrary.OrderQueryResult OrderQuery(string text)
@@ -139,11 +107,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public ServiceLibrary.OrderDeliveredResult OrderDelivered(string orderNumber)
         {
-            // Status and Message are left at their defaults; only OrderId is set.
-            return new OrderDeliveredResult()
-            {
-                OrderId = "?"
-            };
+            log.Debug("OrderDelivered: " + orderNumber);
+
+            return Visma.VismaObj.OrderDelivered(orderNumber);
         }
 
         public ServiceLibrary.Result Ping()

@@ -37,26 +37,26 @@ namespace Dradario.Bribera.Integration.Visma.Service
         override public void DoWork()
         {
 			do {
-                if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+                if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
                 {
                     CentralConnector.Integrator integrator = new CentralConnector.Integrator();
                     integrator.Update();
                 }
 				// Wait a minute before we start all over again.
-				if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+				if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
 				{
 					log.Info("Sleeping for 60 seconds (ish).");
 					// 59 one-second steps plus the pass itself give the roughly one-minute cycle.
 					// A stop request is noticed within a second.
 					for (int i = 0; i < 59; i += 1)
 					{
-						if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+						if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
 						{
 							Thread.Sleep (1000);
 						}
 					}
 				}
-			} while (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running);
+			} while (ServiceEmployer.DesiredServiceState == ServiceState.Run);
         }
 	}
 }

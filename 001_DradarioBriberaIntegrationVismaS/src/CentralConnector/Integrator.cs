@@ -36,7 +36,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
 
         public void Update()
         {
-            if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) return;
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             LastUpdate = GetLastUpdated();
             // Never look further back than the configured initial time. For example, a missing
             // lastUpdated file gives 1970-01-01, which is raised to that initial time.
@@ -79,7 +79,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             catch { }
             foreach (string artNum in arts)
             {
-                if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) break;
+                if (ServiceEmployer.DesiredServiceState != ServiceState.Run) break;
                 // An article is skipped when it matches FilterArticleNumber or is in the black
                 // list.
                 if (!ExportFile.RegExMatch(artNum, DataJunction.ServiceConfig.FilterArticleNumber) && !blackList.Contains(artNum))
@@ -105,22 +105,22 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             GroupDictionary groups = null;
             UnitDictionary units = null;
             AccountDictionary accounts = null;
-            if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 priceLists = con.GetVismaPriceLists();
                 log.Debug(string.Format("Loaded {0} VismaPriceList entries from Visma.", priceLists.Count));
             }
-            if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 groups = con.GetVismaGroups();
                 log.Debug(string.Format("Loaded {0} VismaGroups entries from Visma.", groups.Count));
             }
-            if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 units = con.GetVismaUnits();
                 log.Debug(string.Format("Loaded {0} VismaUnits entries from Visma.", units.Count));
             }
-            if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 accounts = con.GetVismaAccounts();
                 log.Debug(string.Format("Loaded {0} VismaAccounts entries from Visma.", accounts.Count));
@@ -253,7 +253,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
         /// </summary>
         protected List<string> GetUpdatedArticlesList()
         {
-            if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) return new List<string>();
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return new List<string>();
             List<string> ArtList = GetUpdatedCentralArticleList(LastUpdate);
             List<string> ArtList2 = GetUpdatedVismaArticlesList(LastUpdate);
             foreach (string vismaArt in ArtList2)
@@ -266,14 +266,14 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
 
         protected List<string> GetUpdatedCentralArticleList(DateTime lastUpdate)
         {
-            if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) return new List<string>();
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return new List<string>();
             return central.GetUpdatedArticles(lastUpdate);
         }
 
         protected List<string> GetUpdatedVismaArticlesList(DateTime lastUpdate)
         {
             List<string> ArtList = new List<string>();
-            if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) return ArtList;
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return ArtList;
             ArtList = con.GetArticleListOfPriceChangedArticles(lastUpdate);
             // Adds articles changed on the configured main price list, read with VAT excluded, to
             // the price-changed ones.

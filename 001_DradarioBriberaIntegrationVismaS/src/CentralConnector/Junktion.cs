@@ -72,7 +72,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
         {
             List<string> articleList = new List<string>();
             // While a stop is pending this returns an empty list and never contacts Central.
-            if (ServiceEmployer.DesiredServiceState == ServiceEmployer.ServiceState.Running)
+            if (ServiceEmployer.DesiredServiceState == ServiceState.Run)
             {
                 Connect();
                 GetArticleListResult res = server.GetArticleList(updatedAfter);
@@ -103,7 +103,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
         {
             // A pending stop skips the call entirely. The outcome is only logged and never
             // returned to the caller.
-            if (ServiceEmployer.DesiredServiceState != ServiceEmployer.ServiceState.Running) return;
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return;
             UpdateArticleResult res = server.UpdateArticle(artEntry);
             switch (res.Status)
             {

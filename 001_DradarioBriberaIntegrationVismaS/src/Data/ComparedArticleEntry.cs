@@ -248,6 +248,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                 GroupName = vismaEntry.GroupName,
                 Name = vismaEntry.Name,
                 PriceIncVat = DefaultPriceIncVat(vismaEntry.Prices),
+                PriceExVat = DefaultPriceExVat(vismaEntry.Prices),
                 Unit = vismaEntry.Unit,
                 Vat = (int)vismaEntry.Vat
             };

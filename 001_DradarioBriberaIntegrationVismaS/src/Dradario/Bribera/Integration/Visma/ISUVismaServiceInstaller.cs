@@ -60,7 +60,7 @@ namespace Dradario.Bribera.Integration.Visma
 
             if(!string.IsNullOrEmpty(configFile))
             {
-                sb.Append(" \"--config="+configFile);
+                sb.Append(" \"--config="+configFile+"\"");
             }
 
             this.Context.Parameters["assemblypath"] = sb.ToString();

@@ -155,6 +155,12 @@ namespace Dradario.Bribera.Integration.Visma
             }
 
             // install or uinstall service
+            if (argsCol.HasArg("--uninstall"))
+            {
+                UninstallService(argsCol);
+                return;
+            }
+
             if (argsCol.HasArg("--install"))
             {
                 // Also returns before logging is configured, so installation writes nothing to the
@@ -195,6 +201,7 @@ namespace Dradario.Bribera.Integration.Visma
 
             //Set current directory to where we find the config file.
             Directory.SetCurrentDirectory(cfInfo.DirectoryName);
+            configFile = cfInfo.FullName;
 
 
             //Load the configuration file.
@@ -346,14 +353,13 @@ namespace Dradario.Bribera.Integration.Visma
 
         private static void InstallService(CommandLineArgumentCollection args)
         {
-            // Only the assembly path is passed, so the installer receives no instancename or
-            // configfile parameter.
-            ManagedInstallerClass.InstallHelper(new string[] { System.Reflection.Assembly.GetExecutingAssembly().Location });
+            // The installer reads the instance name and the configuration file from these parameters.
+            ManagedInstallerClass.InstallHelper(new string[] { "/instancename=" + args["--instance"], "/configfile=" + args["--config"], System.Reflection.Assembly.GetExecutingAssembly().Location });
         }
 
-        private static void UninstallService()
+        private static void UninstallService(CommandLineArgumentCollection args)
         {
-            ManagedInstallerClass.InstallHelper(new string[] { "/u", System.Reflection.Assembly.GetExecutingAssembly().Location });
+            ManagedInstallerClass.InstallHelper(new string[] { "/u", "/instancename=" + args["--instance"], System.Reflection.Assembly.GetExecutingAssembly().Location });
         }
 
         private static void StartAsConsole(string configFile)
