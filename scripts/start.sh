@@ -6,7 +6,7 @@ set -e
 export MONO_IOMAP=all
 cd "$(dirname "$0")/.."
 run=${RUN_DIR:-/tmp/isuinvisma-run}
-dotnet build -v q -nologo stubs/Central/Central.csproj >/dev/null && dotnet build -v q -nologo 001_DradarioBriberaIntegrationVismaS/ISUInVisma.csproj >/dev/null
+dotnet build -v q -nologo stubs/Central/Central.csproj >/dev/null
 rm -rf "$run"
 mkdir -p "$run"
 cp -r stubs/AdkNet4Wrapper/company samples/ServiceConfig.xml samples/blacklist.txt "$run/"

@@ -46,7 +46,7 @@ namespace Tests
                 Assert.Equal("Kanelbulle", central.GetArticle(User, Password, "B100").Article.Name);
                 var termosInVisma = TestHost.Table("articles").Single(l => l.StartsWith("0=T100\t"));
                 Assert.Contains("\t1=Termos 1,5 l\t", termosInVisma);
-                Assert.Contains(TestHost.Table("articles"), l => l.StartsWith("0=C500\t1=Tekopp\t"));
+                Assert.Contains(TestHost.Table("articles"), l => l.StartsWith("0=C500\t1=Tekopp\t") && l.Contains("\t46=30\t"));
                 Assert.Contains(TestHost.Table("pricerows"), l => l.StartsWith("0=1\t1=T100\t2=249\t"));
                 Assert.True(DateTime.Now - Convert.ToDateTime(File.ReadAllText(lastUpdated)) < TimeSpan.FromMinutes(1));
             }

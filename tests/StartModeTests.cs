@@ -67,8 +67,9 @@ namespace Tests
         public void ConsoleModeStartsAndStopsTheEnabledWorkers()
         {
             string dir = TestHost.NewScratch("console");
+            ConfigWithImportAndDataService(dir, 12203);
             // With stdout redirected, Console.ReadKey returns at once, so the program stops again.
-            string output = Run("-d --config=" + ConfigWithImportAndDataService(dir, 12203), dir);
+            string output = Run("-d --config=console/ServiceConfig.xml", Path.GetDirectoryName(dir));
             Assert.Contains("Starting in Console mode.", output);
             string log = Log(dir);
             Assert.Contains("Threads are up and running.", log);

@@ -993,6 +993,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 			return result;
 		}
+
 		/// <summary>
 		/// Gets the numbers of the articles whose number, name or barcode match the regular
 		/// expression; an empty text gives every article.
@@ -1020,10 +1021,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		{
 			log.Debug("NoteGet called with noteNumber: " + noteNumber);
 			NoteGetResult result = new NoteGetResult();
-			double noteNumberLocal = 0;
-			double.TryParse(noteNumber, out noteNumberLocal);
-			Api.AdkSetDouble(invoiceData, 0, noteNumberLocal);
-			error = Api.AdkFind(invoiceData);
+			FindNumber(invoiceData, noteNumber);
 			if (Failed(result))
 			{
 				return result;
@@ -1120,10 +1118,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		{
 			log.Debug("OrderDelivered called with orderNumber: " + orderNumber);
 			OrderDeliveredResult result = new OrderDeliveredResult();
-			double orderNumberLocal = 0;
-			double.TryParse(orderNumber, out orderNumberLocal);
-			Api.AdkSetDouble(orderData, 0, orderNumberLocal);
-			error = Api.AdkFind(orderData);
+			double orderNumberLocal = FindNumber(orderData, orderNumber);
 			if (error.lRc == 0)
 			{
 				error = Api.AdkSetBool(orderData, 10, 1);
@@ -1391,6 +1386,19 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			}
 			log.Debug("Retrieved list of #" + result.ResultList.Count + " entries.");
 			return result;
+		}
+
+		/// <summary>
+		/// Finds the record whose number the text gives and returns that number; error holds the
+		/// result of the find.
+		/// </summary>
+		private double FindNumber(int pData, string number)
+		{
+			double value = 0;
+			double.TryParse(number, out value);
+			Api.AdkSetDouble(pData, 0, value);
+			error = Api.AdkFind(pData);
+			return value;
 		}
 
 		/// <summary>

@@ -150,7 +150,7 @@ namespace AdkNet4Wrapper
 
         static void Save(string file, int table, List<Record> records)
         {
-            var lines = new List<string> { string.Format("# {0} (table {1}): a record a line, field=value pairs split by tabs; a line that starts with > is a row of the record above.", TableNames[table], table) };
+            var lines = new List<string> { string.Format("# Visma ADK stand-in company, {0} (table {1}): a record a line, field=value pairs split by tabs; a line that starts with > is a row of the record above.", TableNames[table], table) };
             foreach (var rec in records)
             {
                 lines.Add(Format(rec));
