@@ -30,7 +30,7 @@ namespace Tests
 
                 var order = new Order { CustomerNumber = "1001", OrderText = "Leverans fredag" };
                 order.Items.Add(new Item { ArticleNumber = "K100", Quantity = 3, TotalPriceExlVat = 52.68, Vat = 12 });
-                order.Items.Add(new Item { ArticleNumber = "B100", Quantity = 5, TotalPriceExlVat = 22.32, Vat = 12 });
+                order.Items.Add(new Item { ArticleNumber = "B100", Quantity = 5, TotalPriceExlVat = 22.32, Vat = 12, Discount = 5 });
                 var added = service.OrderAdd(order);
                 Assert.Equal(ResultStatusEnum.Ok, added.Status);
                 double orderNumber = double.Parse(added.OrderId);
@@ -39,14 +39,22 @@ namespace Tests
                 Assert.Equal("Kafé Centrum AB", got.CustomerName);
                 Assert.Equal(new[] { "K100", "B100" }, got.Items.Select(i => i.ArticleNumber));
                 Assert.Equal(new[] { 3.0, 5.0 }, got.Items.Select(i => i.Quantity));
-                Assert.Contains(service.OrderQuery("Centrum").ResultList, e => e.OrderNumber == orderNumber);
+                // 1001's price list includes VAT (12 %): 3 x 59 / 1.12 and (5 x 25 - 5.60 amount discount) / 1.12.
+                Assert.Equal(got.Items.Select(i => service.ArticleGet(i.ArticleNumber).Entry.Name), got.Items.Select(i => i.ArticleText));
+                Assert.Equal(new[] { 158.04, 106.61 }, got.Items.Select(i => i.TotalPriceExlVat));
+                Assert.Equal(new[] { 12.0, 12.0 }, got.Items.Select(i => i.Vat));
+                Assert.Equal(DiscountTypeEnum.Amount, got.Items[1].DiscountType);
+                Assert.Equal(new[] { 264.65, 31.75 }, new[] { got.TotalPriceExVat, got.TotalVat });
+                var listed = service.OrderQuery("Centrum").ResultList.Single(e => e.OrderNumber == orderNumber);
+                Assert.Equal(new[] { 264.65, 31.75 }, new[] { listed.TotalPriceExVat, listed.TotalVat });
 
                 int row = got.Items[0].RowNumber;
                 var delivery = service.OrderCreateNote(orderNumber, new Dictionary<int, OrderUpdateEntry> { { row, new OrderUpdateEntry { RowNumber = row, DeliveredQuantity = 2 } } });
                 Assert.Equal(ResultStatusEnum.Ok, delivery.Status);
                 var note = service.NoteGet(delivery.NoteId).Entry;
                 Assert.Equal("1001", note.CustomerId);
-                Assert.Equal(2.0, note.Items.Single(i => i.ArticleNumber == "K100").Quantity);
+                var delivered = note.Items.Single(i => i.ArticleNumber == "K100");
+                Assert.Equal(new[] { 2.0, 105.36 }, new[] { delivered.Quantity, delivered.TotalPriceExlVat });
                 Assert.Equal(added.OrderId, service.OrderQuery(added.OrderId).ResultList.Select(e => e.OrderNumber.ToString()).First(n => n == added.OrderId));
                 Assert.Equal(added.OrderId, service.OrderDelivered(added.OrderId).OrderId);
 
@@ -75,6 +83,17 @@ namespace Tests
                 var results = new Result[] { service.ArticleGet("NOPE"), service.CustomerGet("NOPE"), service.OrderGet(99999), service.OrderDelivered("99999"), service.NoteGet("99999") };
                 Assert.All(results, r => Assert.Equal(ResultStatusEnum.Error, r.Status));
                 Assert.All(results, r => Assert.NotEqual("", r.Message.Trim()));
+
+                int orders = service.OrderQuery("").ResultList.Count, notes = service.NoteQuery("").ResultList.Count;
+                var noteAdded = service.NoteAdd(new Note { CustomerId = "9999", Items = new List<Item> { new Item { ArticleNumber = "K100", Quantity = 1 } } });
+                Assert.Equal(ResultStatusEnum.Error, noteAdded.Status);
+                Assert.Contains("Customer [9999] does not exist.", noteAdded.Message);
+                var order = new Order { CustomerNumber = "1001" };
+                order.Items.Add(new Item { ArticleNumber = "NOPE", Quantity = 1 });
+                var fault = Assert.Throws<FaultException<ExceptionDetail>>(() => service.OrderAdd(order));
+                Assert.Contains("Article [NOPE] does not exist.", fault.Detail.Message);
+                Assert.Equal(orders, Client().OrderQuery("").ResultList.Count);
+                Assert.Equal(notes, Client().NoteQuery("").ResultList.Count);
             });
         }
     }

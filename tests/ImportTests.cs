@@ -38,8 +38,9 @@ namespace Tests
             TestHost.FtpUpload("toVisma/r4711.txt", Receipt);
             TestHost.FtpUpload("toVisma/z4712.txt", ZReport);
             TestHost.FtpUpload("toVisma/junk.txt", "not a known format\n");
+            TestHost.FtpUpload("toVisma/r9999.txt", Receipt.Replace("1001", "9999").Replace("4711", "9999"));
 
-            TestHost.RunWorkers(c => c.EnableReceiptImport = true, () => TestHost.FtpList("toVisma").Count == 0);
+            TestHost.RunWorkers(c => c.EnableReceiptImport = true, () => TestHost.FtpList("toVisma").Single().EndsWith("r9999.txt"));
 
             var status = new FileStatusManager { DataPath = TestHost.Config.LocalDataPath };
             status.Load();
@@ -47,13 +48,16 @@ namespace Tests
             Assert.True(file("r4711.txt").DeleteFile && file("r4711.txt").MeansOfPaymentImported);
             Assert.True(file("z4712.txt").DeleteFile && file("z4712.txt").ArticlesImported);
             Assert.True(file("junk.txt").IsInvalid);
+            Assert.Contains("Customer [9999] does not exist.", file("r9999.txt").LastError);
+            Assert.False(file("r9999.txt").ArticlesImported || file("r9999.txt").DeleteFile);
+            Assert.DoesNotContain(TestHost.Table("invoices"), l => l.Contains("Kvitto: 9999"));
 
             var invoice = Invoice("Kvitto: 4711");
             Assert.Contains("\t13=F\t14=1001\t", invoice[0]);
             Assert.Contains(">\t14=Kvitto 4711, 2026-12-13 10:15:00\t19=T", invoice);
-            Assert.Contains(">\t0=k100\t2=2\t3=2\t5=59", invoice);
-            Assert.Contains(">\t0=b100\t2=3\t3=3\t5=25\t7=5\t8=1", invoice);
-            Assert.Contains(">\t0=ores\t2=1\t3=1\t5=-0.5", invoice);
+            Assert.Contains(">\t0=k100\t2=2\t3=2\t5=59\t9=105.36\t14=Bryggkaffe 500g\t16=2", invoice);
+            Assert.Contains(">\t0=b100\t2=3\t3=3\t5=25\t7=5\t8=1\t9=62.5\t14=Kanelbulle\t16=2", invoice);
+            Assert.Contains(">\t0=ores\t2=1\t3=1\t5=-0.5\t9=-0.5\t14=Öresavrundning\t16=0", invoice);
             string number = invoice[0].Split('\t')[0].Substring(2);
             var payments = TestHost.Table("customerpayments").Where(l => l.StartsWith("1=" + number + "\t")).ToArray();
             Assert.Equal(2, payments.Length);
@@ -63,7 +67,7 @@ namespace Tests
             var invoices = TestHost.Table("invoices");
             int zRow = Array.IndexOf(invoices, ">\t14=Kvitto: 4712, 2026-12-13 11:00:00\t19=T");
             Assert.True(zRow > 0, "No invoice for the Z-report");
-            Assert.Equal(">\t0=k200\t2=2\t3=2\t5=45\t7=10\t8=0", invoices[zRow + 1]);
+            Assert.Equal(">\t0=k200\t2=2\t3=2\t5=45\t7=10\t8=0\t9=72.32\t14=Espresso 250g\t16=2", invoices[zRow + 1]);
         }
 
         [Fact]
@@ -100,8 +104,8 @@ namespace Tests
             TestHost.Visma().ImportNotation(note, file);
             Flush();
             var invoice = Invoice("Kvitto: vat-1");
-            Assert.Contains(">\t0=t100\t2=1\t3=1\t5=100\t7=10\t8=1", invoice);
-            Assert.Contains(">\t0=k100\t2=1\t3=1\t5=50\t7=10\t8=0", invoice);
+            Assert.Contains(">\t0=t100\t2=1\t3=1\t5=100\t7=10\t8=1\t9=90\t14=Termos 1 l\t16=1", invoice);
+            Assert.Contains(">\t0=k100\t2=1\t3=1\t5=50\t7=10\t8=0\t9=45\t14=Bryggkaffe 500g\t16=2", invoice);
             Assert.True(file.ArticlesImported && file.MeansOfPaymentImported);
         }
 

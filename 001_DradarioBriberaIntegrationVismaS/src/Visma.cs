@@ -822,7 +822,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 						TotalPriceExlVat = articleTotalPriceExlVat,
 						Discount = discount,
 						DeliveredQuantity = articleDeliverQuantity,
-						DiscountType = (discountType == 1 ? DiscountTypeEnum.Percent : DiscountTypeEnum.Amount),
+						DiscountType = (discountType == 1 ? DiscountTypeEnum.Amount : DiscountTypeEnum.Percent),
 						Vat = vatPercentageDictionary[vatString],
 						VatIncluded = result.Entry.IncludeVatOnAllArticles,
 						RowNumber = r
@@ -1050,9 +1050,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				Api.AdkGetDouble(tmpRow, 3, ref articleQuantity);
 				double discount = 0;
 				Api.AdkGetDouble(tmpRow, 7, ref discount);
+				double articleTotalPriceExlVat = 0;
+				Api.AdkGetDouble(tmpRow, 9, ref articleTotalPriceExlVat);
 				if (articleNumber1 != "")
 				{
-					result.Entry.Items.Add(new Item { ArticleNumber = articleNumber1, ArticleText = articleText, Quantity = articleQuantity, Discount = discount, RowNumber = r });
+					result.Entry.Items.Add(new Item { ArticleNumber = articleNumber1, ArticleText = articleText, Quantity = articleQuantity, TotalPriceExlVat = articleTotalPriceExlVat, Discount = discount, RowNumber = r });
 				}
 			}
 			log.Debug("NoteGet\n" + result.ToString());

@@ -26,7 +26,7 @@ namespace AdkNet4Wrapper
         }
 
         const int NotFound = 1, BadHandle = 2, NotOpen = 3, OpenFailed = 4, BadValue = 5, EndOfFile = 79;
-        const int Articles = 1, Orders = 2, Invoices = 6, Accounts = 23, PriceRows = 37, Payments = 62;
+        const int Customers = 0, Articles = 1, Orders = 2, OrderRows = 3, Invoices = 6, InvoiceRows = 7, Accounts = 23, PriceLists = 26, PriceRows = 37, Payments = 62;
         const int RowBlock = 103, RowCount = 104, PriceList = 44, Price = 45, PriceRowPrice = 2;
         static readonly DateTime Epoch = new DateTime(1970, 1, 1);
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -114,6 +114,7 @@ namespace AdkNet4Wrapper
                 if (tables != null && path == companyPath) return Ok;
                 companyPath = path;
                 tables = TableNames.Keys.ToDictionary(t => t, t => Load(Path.Combine(path, TableNames[t] + ".txt")));
+                tables[Orders].Concat(tables[Invoices]).ToList().ForEach(WorkOut);
                 return Ok;
             }
         }
@@ -241,7 +242,17 @@ namespace AdkNet4Wrapper
         public static ADKERROR AdkSetStr(int pData, int field, ref string value)
         {
             string v = value ?? "";
-            return With(pData, h => { h.Buf.F[field] = v; return Ok; });
+            return With(pData, h =>
+            {
+                if ((h.Table == OrderRows || h.Table == InvoiceRows) && field == 0 && v != "")
+                {
+                    var article = ByKey(Articles, v);
+                    if (article == null) return Fail(NotFound, "Article [" + v + "] does not exist.");
+                    if (h.Buf.Get(14) == "") h.Buf.F[14] = article.Get(1);
+                }
+                h.Buf.F[field] = v;
+                return Ok;
+            });
         }
 
         public static ADKERROR AdkGetStr(int pData, int field, ref string value, int length)
@@ -462,10 +473,12 @@ namespace AdkNet4Wrapper
                     rec.Rows.ForEach(r => r.F[3] = r.Get(2));
                     order.F[2] = rec.F[0];
                 }
-                if ((h.Table == Orders || h.Table == Invoices) && rec.Get(15) == "")
+                if (h.Table == Orders || h.Table == Invoices)
                 {
-                    var customer = tables[0].FirstOrDefault(c => Compare(c, KeyOf(rec.Get(14)), new[] { 0 }) == 0);
-                    if (customer != null) rec.F[15] = customer.Get(1);
+                    var customer = ByKey(Customers, rec.Get(14));
+                    if (customer == null) return Fail(NotFound, "Customer [" + rec.Get(14) + "] does not exist.");
+                    if (rec.Get(15) == "") rec.F[15] = customer.Get(1);
+                    WorkOut(rec);
                 }
                 if (h.Table != Payments && (rec.Get(0) == "" || table.Any(r => Compare(r, rec, SortFields(h, true)) == 0)))
                     return Fail(BadValue, "Table " + h.Table + " already has a record with the key [" + rec.Get(0) + "].");
@@ -483,6 +496,7 @@ namespace AdkNet4Wrapper
                     return Fail(NotFound, "No record has been read to update in table " + h.Table + ".");
                 var rec = h.Buf.Copy();
                 StoreArticle(h, rec);
+                if (h.Table == Orders || h.Table == Invoices) WorkOut(rec);
                 h.Current.F = rec.F;
                 h.Current.Rows = rec.Rows;
                 return Ok;
@@ -494,6 +508,52 @@ namespace AdkNet4Wrapper
             var r = new Record();
             r.F[0] = key;
             return r;
+        }
+
+        static Record ByKey(int table, string key)
+        {
+            return tables[table].FirstOrDefault(r => Compare(r, KeyOf(key), new[] { 0 }) == 0);
+        }
+
+        /// <summary>The VAT percent of an article, from its account; 0 when it has none.</summary>
+        static double ArticleVat(Record article)
+        {
+            var account = article == null ? null : ByKey(Accounts, article.Get(5));
+            return account == null ? 0 : account.Num(3);
+        }
+
+        /// <summary>
+        /// What Visma works out when an order or invoice is written. VAT codes 1-4 (52-55) are the
+        /// company's VAT percents, highest first. Whether prices include VAT (41) comes from the
+        /// customer's price list unless set. Each article row gets its VAT code (16, "0" for none) and
+        /// its total without VAT (9): quantity times price, less the discount (an amount when field 8
+        /// is 1, else a percent). The head sums the rows without VAT (98) and their VAT (99).
+        /// </summary>
+        static void WorkOut(Record rec)
+        {
+            var codes = tables[Accounts].Select(a => a.Num(3)).Where(v => v > 0).Distinct().OrderByDescending(v => v).Take(4).ToList();
+            for (int i = 0; i < 4; i++) rec.F[52 + i] = (i < codes.Count ? codes[i] : 0).ToString("R", Inv);
+            if (rec.Get(41) == "")
+            {
+                var customer = ByKey(Customers, rec.Get(14));
+                var priceList = customer == null ? null : ByKey(PriceLists, customer.Get(43));
+                rec.F[41] = priceList != null && priceList.Num(4) != 0 ? "1" : "0";
+            }
+            double sum = 0, vatSum = 0;
+            foreach (var row in rec.Rows.Where(r => r.Get(0) != ""))
+            {
+                double vat = ArticleVat(ByKey(Articles, row.Get(0)));
+                double gross = row.Num(3) * row.Num(5);
+                double total = row.Num(8) == 1 ? gross - row.Num(7) : gross * (1 - row.Num(7) / 100);
+                if (rec.Num(41) != 0) total /= 1 + vat / 100;
+                total = Math.Round(total, 2);
+                row.F[16] = (codes.IndexOf(vat) + 1).ToString(Inv);
+                row.F[9] = total.ToString("R", Inv);
+                sum += total;
+                vatSum += Math.Round(total * vat / 100, 2);
+            }
+            rec.F[98] = Math.Round(sum, 2).ToString("R", Inv);
+            rec.F[99] = Math.Round(vatSum, 2).ToString("R", Inv);
         }
 
         static string NextNumber(List<Record> table, int field)
@@ -550,11 +610,9 @@ namespace AdkNet4Wrapper
             lock (sync)
             {
                 if (tables == null) return Fail(NotOpen, "No company is open.");
-                var key = KeyOf(number);
-                var art = tables[Articles].FirstOrDefault(r => Compare(r, key, new[] { 0 }) == 0);
-                var account = art == null ? null : tables[Accounts].FirstOrDefault(a => Compare(a, KeyOf(art.Get(5)), new[] { 0 }) == 0);
-                if (account == null) err = Fail(NotFound, "No VAT is known for article [" + number + "].");
-                else { v = account.Num(3); err = Ok; }
+                var art = ByKey(Articles, number);
+                if (art == null) err = Fail(NotFound, "No VAT is known for article [" + number + "].");
+                else { v = ArticleVat(art); err = Ok; }
             }
             vat = v;
             return err;

@@ -136,12 +136,13 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                 {
                     try
                     {
-                        // An import failure is only reported through Notify. The file is not
-                        // marked invalid here.
+                        // An import failure is reported through Notify and kept in the file's
+                        // LastError. The file is not marked invalid here.
                         ImportFile(note, file);
                     }
                     catch (Exception impEx)
                     {
+                        file.LastError = impEx.Message;
                         if (Notify != null)
                             Notify(string.Format("An error occured during import. Error: [{0}]", impEx.Message));
                     }
