@@ -515,11 +515,10 @@ namespace AdkNet4Wrapper
             return tables[table].FirstOrDefault(r => Compare(r, KeyOf(key), new[] { 0 }) == 0);
         }
 
-        /// <summary>The VAT percent of an article, from its account; 0 when it has none.</summary>
-        static double ArticleVat(Record article)
+        /// <summary>The account of an article, which holds its VAT percent (field 3); null when either is missing.</summary>
+        static Record AccountOf(Record article)
         {
-            var account = article == null ? null : ByKey(Accounts, article.Get(5));
-            return account == null ? 0 : account.Num(3);
+            return article == null ? null : ByKey(Accounts, article.Get(5));
         }
 
         /// <summary>
@@ -542,7 +541,8 @@ namespace AdkNet4Wrapper
             double sum = 0, vatSum = 0;
             foreach (var row in rec.Rows.Where(r => r.Get(0) != ""))
             {
-                double vat = ArticleVat(ByKey(Articles, row.Get(0)));
+                var account = AccountOf(ByKey(Articles, row.Get(0)));
+                double vat = account == null ? 0 : account.Num(3);
                 double gross = row.Num(3) * row.Num(5);
                 double total = row.Num(8) == 1 ? gross - row.Num(7) : gross * (1 - row.Num(7) / 100);
                 if (rec.Num(41) != 0) total /= 1 + vat / 100;
@@ -610,9 +610,9 @@ namespace AdkNet4Wrapper
             lock (sync)
             {
                 if (tables == null) return Fail(NotOpen, "No company is open.");
-                var art = ByKey(Articles, number);
-                if (art == null) err = Fail(NotFound, "No VAT is known for article [" + number + "].");
-                else { v = ArticleVat(art); err = Ok; }
+                var account = AccountOf(ByKey(Articles, number));
+                if (account == null) err = Fail(NotFound, "No VAT is known for article [" + number + "].");
+                else { v = account.Num(3); err = Ok; }
             }
             vat = v;
             return err;
