@@ -26,6 +26,12 @@ namespace Tests
             return lines.Skip(at).TakeWhile((l, i) => i == 0 || l.StartsWith(">")).ToArray();
         }
 
+        /// <summary>An article's name as the company holds it now: the central sync test may rename K100 and T100.</summary>
+        static string Name(string article)
+        {
+            return TestHost.Table("articles").Single(l => l.StartsWith("0=" + article + "\t")).Split('\t')[1].Substring(2);
+        }
+
         static void Flush()
         {
             TestHost.Visma().Disconnect();
@@ -55,7 +61,7 @@ namespace Tests
             var invoice = Invoice("Kvitto: 4711");
             Assert.Contains("\t13=F\t14=1001\t", invoice[0]);
             Assert.Contains(">\t14=Kvitto 4711, 2026-12-13 10:15:00\t19=T", invoice);
-            Assert.Contains(">\t0=k100\t2=2\t3=2\t5=59\t9=105.36\t14=Bryggkaffe 500g\t16=2", invoice);
+            Assert.Contains(">\t0=k100\t2=2\t3=2\t5=59\t9=105.36\t14=" + Name("K100") + "\t16=2", invoice);
             Assert.Contains(">\t0=b100\t2=3\t3=3\t5=25\t7=5\t8=1\t9=62.5\t14=Kanelbulle\t16=2", invoice);
             Assert.Contains(">\t0=ores\t2=1\t3=1\t5=-0.5\t9=-0.5\t14=Öresavrundning\t16=0", invoice);
             string number = invoice[0].Split('\t')[0].Substring(2);
@@ -104,8 +110,8 @@ namespace Tests
             TestHost.Visma().ImportNotation(note, file);
             Flush();
             var invoice = Invoice("Kvitto: vat-1");
-            Assert.Contains(">\t0=t100\t2=1\t3=1\t5=100\t7=10\t8=1\t9=90\t14=Termos 1 l\t16=1", invoice);
-            Assert.Contains(">\t0=k100\t2=1\t3=1\t5=50\t7=10\t8=0\t9=45\t14=Bryggkaffe 500g\t16=2", invoice);
+            Assert.Contains(">\t0=t100\t2=1\t3=1\t5=100\t7=10\t8=1\t9=90\t14=" + Name("T100") + "\t16=1", invoice);
+            Assert.Contains(">\t0=k100\t2=1\t3=1\t5=50\t7=10\t8=0\t9=45\t14=" + Name("K100") + "\t16=2", invoice);
             Assert.True(file.ArticlesImported && file.MeansOfPaymentImported);
         }
 
