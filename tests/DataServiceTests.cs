@@ -45,6 +45,11 @@ namespace Tests
                 Assert.Equal(new[] { 12.0, 12.0 }, got.Items.Select(i => i.Vat));
                 Assert.Equal(DiscountTypeEnum.Amount, got.Items[1].DiscountType);
                 Assert.Equal(new[] { 264.65, 31.75 }, new[] { got.TotalPriceExVat, got.TotalVat });
+                var percent = new Order { CustomerNumber = "1001" };
+                percent.Items.Add(new Item { ArticleNumber = "K100", Quantity = 2, TotalPriceExlVat = 52.68, Vat = 12, Discount = 10, DiscountType = DiscountTypeEnum.Percent });
+                var percentRow = service.OrderGet(double.Parse(service.OrderAdd(percent).OrderId)).Entry.Items.Single();
+                // 2 x 59 less 10 % = 106.20 with VAT: the percent is not scaled by the VAT as an amount is.
+                Assert.Equal(new object[] { DiscountTypeEnum.Percent, 10.0, 94.82 }, new object[] { percentRow.DiscountType, percentRow.Discount, percentRow.TotalPriceExlVat });
                 var listed = service.OrderQuery("Centrum").ResultList.Single(e => e.OrderNumber == orderNumber);
                 Assert.Equal(new[] { 264.65, 31.75 }, new[] { listed.TotalPriceExVat, listed.TotalVat });
 
@@ -90,8 +95,8 @@ namespace Tests
                 Assert.Contains("Customer [9999] does not exist.", noteAdded.Message);
                 var order = new Order { CustomerNumber = "1001" };
                 order.Items.Add(new Item { ArticleNumber = "NOPE", Quantity = 1 });
-                var fault = Assert.Throws<FaultException<ExceptionDetail>>(() => service.OrderAdd(order));
-                Assert.Contains("Article [NOPE] does not exist.", fault.Detail.Message);
+                var fault = Assert.Throws<FaultException>(() => service.OrderAdd(order));
+                Assert.DoesNotContain("NOPE", fault.Message);
                 Assert.Equal(orders, Client().OrderQuery("").ResultList.Count);
                 Assert.Equal(notes, Client().NoteQuery("").ResultList.Count);
             });

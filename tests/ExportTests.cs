@@ -21,6 +21,11 @@ namespace Tests
             TestHost.RunWorkers(c => c.EnableArticleExport = true, () => (file = Load("I3AEv2.xml")) != null);
 
             Assert.False(file.MoreFiles);
+            var request = WebRequest.Create("ftp://" + TestHost.Ftp + "/toBribera/I3AEv2.xml");
+            request.Credentials = new NetworkCredential("anonymous", "tests@");
+            var xml = new System.Xml.XmlDocument();
+            using (var response = request.GetResponse()) xml.Load(response.GetResponseStream());
+            Assert.Contains("Mörkrost", xml.DocumentElement.InnerText);
             var k100 = file.Articles.Single(a => a.ArticleNumber == "K100");
             Assert.Equal("Kaffe", k100.GroupName);
             var shop = k100.Prices.Single(p => p.Id == "1");

@@ -928,10 +928,10 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 				if (row.Discount > 0)
 				{
-					if (vatIncluded)
+					if (vatIncluded && row.DiscountType == DiscountTypeEnum.Amount)
 					{
-						// When the customer's price list includes VAT, the discount is scaled by
-						// the row VAT. Example: Discount 10 with Vat 25 gives 10 × 1.25 = 12.50.
+						// When the customer's price list includes VAT, an amount discount is scaled
+						// by the row VAT. Example: Discount 10 with Vat 25 gives 10 × 1.25 = 12.50.
 						double discountTemp = Math.Round(row.Discount * (1 + (row.Vat / 100)), 2);
 						error = Api.AdkSetDouble(currentRow, 7, discountTemp);
 					}
@@ -940,9 +940,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
 						double discountTemp2 = Math.Round(row.Discount, 2);
 						error = Api.AdkSetDouble(currentRow, 7, discountTemp2);
 					}
-					// Field 8 is set only when a discount was written; rows without a discount
-					// leave fields 7 and 8 untouched.
-					error = Api.AdkSetBool(currentRow, 8, 1);
+					// Field 8 (1 for an amount, 0 for a percent) is set only when a discount was
+					// written; rows without a discount leave fields 7 and 8 untouched.
+					error = Api.AdkSetBool(currentRow, 8, row.DiscountType == DiscountTypeEnum.Amount ? 1 : 0);
 				}
 				if (row.AdditionalText != null && row.AdditionalText != "")
 				{

@@ -8,10 +8,9 @@ using ServiceLibrary = DradaRio.Bribera.ISUVisma.ServiceLibrary;
 namespace Dradario.Bribera.Integration.Visma.Service
 {
     /// <summary>
-    /// Exception details from any method are returned to the client inside the fault, not only
-    /// logged.
+    /// Exception details stay on the server: the client gets a fault without them.
     /// </summary>
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false)]
 
     public class VismaIntegrationService : IVismaIntegrationService
     {

@@ -260,7 +260,6 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             {
                 if (!ArtList.Contains(vismaArt)) ArtList.Add(vismaArt);
             }
-            central.Close();
             return ArtList;
         }
 

@@ -58,8 +58,9 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
 
         public void Close()
         {
-            if (this.isConnected) return;
+            if (!this.isConnected) return;
             server.Close();
+            this.isConnected = false;
         }
 
         public bool Ping()

@@ -39,11 +39,13 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
                 string url = String.Format(@"{0}/integration/bribera3/Bribera3Integration.svc", this.Url);
                 log.Debug("Using address: " + url);
                 EndpointAddress endpointAddress = new EndpointAddress(new Uri(url), new AddressHeader[0]);
-                BasicHttpBinding binding = new BasicHttpBinding();
+                // An https url (CentralUseHttps) sends the calls, credentials included, over TLS.
+                BasicHttpBinding binding = new BasicHttpBinding(url.StartsWith("https") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
                 // With WCF's default buffered transfer these two limits must be equal. A mismatch
                 // throws and is logged below.
                 binding.MaxReceivedMessageSize = this.MaxReceivedMessageSize;
                 binding.MaxBufferSize = this.MaxBufferSize;
+                if (this.factory != null) this.factory.Abort();
                 this.factory = new ChannelFactory<IBribera3Service>(binding, endpointAddress);
                 this.service = this.factory.CreateChannel();
                 log.Debug(String.Format("Channel to Central created, using MaxReceivedMessageSize [{0}], MaxBufferSize [{1}].", this.MaxReceivedMessageSize, this.MaxBufferSize));

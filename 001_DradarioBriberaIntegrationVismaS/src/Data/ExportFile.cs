@@ -124,12 +124,12 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
             };
             string xml = "";
 
-            // Serialize to xml
+            // Serialize to xml, declared as the UTF-8 that the upload below writes
             XmlSerializer xmlser = new XmlSerializer(serFile.GetType());
-            using (StringWriter sw = new StringWriter())
+            using (MemoryStream ms = new MemoryStream())
             {
-                xmlser.Serialize(sw, serFile);
-                xml = sw.ToString();
+                xmlser.Serialize(ms, serFile);
+                xml = System.Text.Encoding.UTF8.GetString(ms.ToArray());
             }
 
             // Send to FTP 
