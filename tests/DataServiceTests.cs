@@ -81,6 +81,13 @@ namespace Tests
         }
 
         [Fact]
+        public void ANewOrderIsNotInvoicedAndANoteWithoutItemsPrints()
+        {
+            Assert.False(new Order().IsInvoiced || new OrderQueryResultEntry().IsInvoiced);
+            Assert.Contains("Direktleverans", new NoteGetResult { Entry = new Note { Text = "Direktleverans" } }.ToString());
+        }
+
+        [Fact]
         public void AnUnknownArticleCustomerOrderOrNoteGivesAnError()
         {
             WithService(service =>

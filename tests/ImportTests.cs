@@ -44,6 +44,7 @@ namespace Tests
             TestHost.FtpUpload("toVisma/r4711.txt", Receipt);
             TestHost.FtpUpload("toVisma/z4712.txt", ZReport);
             TestHost.FtpUpload("toVisma/junk.txt", "not a known format\n");
+            TestHost.FtpUpload("toVisma/short.txt", "# I3CSEv1.2\nCustomer\n");
             TestHost.FtpUpload("toVisma/r9999.txt", Receipt.Replace("1001", "9999").Replace("4711", "9999"));
 
             TestHost.RunWorkers(c => c.EnableReceiptImport = true, () => TestHost.FtpList("toVisma").Single().EndsWith("r9999.txt"));
@@ -53,7 +54,7 @@ namespace Tests
             Func<string, FileStatus> file = name => status.Data.Files.Single(f => f.Filename == "toVisma/" + name);
             Assert.True(file("r4711.txt").DeleteFile && file("r4711.txt").MeansOfPaymentImported);
             Assert.True(file("z4712.txt").DeleteFile && file("z4712.txt").ArticlesImported);
-            Assert.True(file("junk.txt").IsInvalid);
+            Assert.True(file("junk.txt").IsInvalid && file("short.txt").IsInvalid);
             Assert.Contains("Customer [9999] does not exist.", file("r9999.txt").LastError);
             Assert.False(file("r9999.txt").ArticlesImported || file("r9999.txt").DeleteFile);
             Assert.DoesNotContain(TestHost.Table("invoices"), l => l.Contains("Kvitto: 9999"));

@@ -909,7 +909,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 return false;
             }
 
-            var priceList = new string(' ', 8);
+            var priceList = new string(' ', 16);
             Api.AdkGetStr(pData, 43, ref priceList, 16);
 
             // The price list id is passed with its padding.
@@ -1508,11 +1508,12 @@ namespace Dradario.Bribera.Integration.Visma.Service
             }
             catch
             {
-                // Errors are not passed on. The details are in the log written by VerifyError.
+                // Errors are not passed on. The details are in the log written by VerifyError,
+                // which has also closed pData.
                 retVal = false;
             }
 
-            CloseDB(pData);
+            if (retVal) CloseDB(pData);
 
             return retVal;
         }
@@ -1544,6 +1545,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                     int erType = 0;
                     Api.AdkGetErrorText(ref ret, erType, ref msg, 200);
                     log.Error(string.Format("Error occured during searching for an Article in Visma. Error type: [{0}], Error text: [{1}]", erType, msg));
+                    CloseDB(pData);
                     throw new Exception(msg);
                 }
 
@@ -1557,11 +1559,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
             }
             catch
             {
-                // As in CreateArticle, failure is reported only as false.
+                // As in CreateArticle, failure is reported only as false, with pData closed.
                 retVal = false;
             }
 
-            CloseDB(pData);
+            if (retVal) CloseDB(pData);
 
             return retVal;
         }

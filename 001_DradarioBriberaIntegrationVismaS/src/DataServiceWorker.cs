@@ -70,8 +70,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
             {
                 Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj.Connect();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.Error("Cannot connect to Visma. DataService is closed. Error: " + ex.Message);
                 sh.Close();
             }
 

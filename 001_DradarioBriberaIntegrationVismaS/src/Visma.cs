@@ -462,7 +462,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			Api.AdkGetStr(customerData, 75, ref valueString, 20);
 			result.Entry.AltPhone3 = valueString;
 
-			valueString = new string(' ', 8);
+			valueString = new string(' ', 16);
 			Api.AdkGetStr(customerData, 43, ref valueString, 16);
 			result.Entry.PriceListId = valueString;
 			
@@ -802,7 +802,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				Api.AdkGetBool(tmpRow, 8, ref discountType);
 				String vatString = new string(' ', 16);
 				Api.AdkGetStr(tmpRow, 16, ref vatString, 16);
-				String orderTextColumn = new string(' ', 1);
+				String orderTextColumn = new string(' ', 16);
 				Api.AdkGetStr(tmpRow, 19, ref orderTextColumn, 16);
 
 				if (!vatPercentageDictionary.ContainsKey(vatString))
@@ -1180,7 +1180,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				log.Debug("Visma error: " + z);
 				return false;
 			}
-			string valueString = new string(' ', 8);
+			string valueString = new string(' ', 16);
 			Api.AdkGetStr(customerData, 43, ref valueString, 16);
 			// The price list cache must be loaded before the lookup, or VatIncluded returns false.
 			LoadPriceList();

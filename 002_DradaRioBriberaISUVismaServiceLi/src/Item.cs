@@ -66,8 +66,7 @@ namespace DradaRio.Bribera.ISUVisma.ServiceLibrary
                     totalIncVat = TotalPriceExlVat * (1 + Vat / 100);
                 }
 
-                string.Format("{0:0.00}", totalIncVat);
-                totalIncVat = Convert.ToDouble(totalIncVat);
+                totalIncVat = Convert.ToDouble(string.Format("{0:0.00}", totalIncVat));
 
                 return totalIncVat;
             }

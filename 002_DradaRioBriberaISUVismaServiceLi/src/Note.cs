@@ -22,12 +22,12 @@ namespace DradaRio.Bribera.ISUVisma.ServiceLibrary
         public List<Item> Items { get; set; }
 
         /// <summary>
-        /// Items has no initialiser, so this throws when Items is null.
+        /// Items has no initialiser, so a null Items prints no items.
         /// </summary>
         public override string ToString()
         {
             string noteString = string.Format("Note:\n{0}\n{1}\n{2}", NoteTime, Text, CustomerId);
-            foreach (var item in Items)
+            foreach (var item in Items ?? new List<Item>())
             {
                 noteString = noteString + "\n" + item.ToString();
             }

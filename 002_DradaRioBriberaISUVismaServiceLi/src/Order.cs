@@ -62,14 +62,14 @@ namespace DradaRio.Bribera.ISUVisma.ServiceLibrary
         public List<Item> Items { get; set; }
 
         /// <summary>
-        /// A null number counts as invoiced, because only the empty string returns false. A
-        /// deserialised order that had no InvoiceNumber member can end up with null here.
+        /// A null number, as a new order or a deserialised order that had no InvoiceNumber member
+        /// has, counts as not invoiced, as the empty string does.
         /// </summary>
         public bool IsInvoiced
         {
             get
             {
-                if (_invoiceNumber == "")
+                if (string.IsNullOrEmpty(_invoiceNumber))
                     return false;
                 return true;
             }

@@ -55,8 +55,8 @@ namespace DradaRio.Bribera.ISUVisma.ServiceLibrary
         }
 
         /// <summary>
-        /// No constructor sets this, so it is null until InvoiceNumber is assigned. IsInvoiced then
-        /// returns true.
+        /// No constructor sets this, so it is null until InvoiceNumber is assigned. IsInvoiced reads
+        /// null as not invoiced, as it reads "".
         /// </summary>
         private string _invoiceNumber;
 
@@ -64,7 +64,7 @@ namespace DradaRio.Bribera.ISUVisma.ServiceLibrary
         {
             get
             {
-                if (_invoiceNumber == "")
+                if (string.IsNullOrEmpty(_invoiceNumber))
                     return false;
                 return true;
             }

@@ -250,7 +250,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                 PriceIncVat = DefaultPriceIncVat(vismaEntry.Prices),
                 PriceExVat = DefaultPriceExVat(vismaEntry.Prices),
                 Unit = vismaEntry.Unit,
-                Vat = (int)vismaEntry.Vat
+                Vat = Convert.ToInt32(vismaEntry.Vat)
             };
             return ae;
         }

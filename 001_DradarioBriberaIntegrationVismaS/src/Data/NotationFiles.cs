@@ -193,7 +193,9 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                                 {
                                     // Drops a fixed 12-character prefix. TrimEnd only, so leading
                                     // spaces stay part of the id. An id that is empty after
-                                    // trimming falls back to the configured default customer.
+                                    // trimming falls back to the configured default customer. A
+                                    // shorter row makes the file corrupt.
+                                    if (row.Length < 12) return null;
                                     string customerId = row.Remove(0, 12).TrimEnd();
                                     if (customerId != "")
                                         retVal.CustomerId = customerId;
@@ -260,6 +262,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                         {
                             case 0: //CustomerID
                                 {
+                                    if (row.Length < 12) return null;
                                     string customerId = row.Remove(0, 12).TrimEnd();
                                     if (customerId != "")
                                         retVal.CustomerId = customerId;
@@ -423,9 +426,14 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
             // A new connection is opened and closed for every file.
             Connector conn = Connector.Connect();
 
-            conn.ImportNotation(note, file);
-
-            conn.Disconnect();
+            try
+            {
+                conn.ImportNotation(note, file);
+            }
+            finally
+            {
+                conn.Disconnect();
+            }
         }
 
     }

@@ -114,11 +114,13 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
             log.Debug("Loading ServiceConfiguration from file [" + filename + "]");
 
             XmlSerializer serializer = new XmlSerializer(typeof(ServiceConfiguration));
-            FileStream fs = new FileStream(filename, FileMode.Open);
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            var s = (ServiceConfiguration)serializer.Deserialize(XmlReader.Create(fs, settings));
-            fs.Close();
-            return s;
+            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            {
+                var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                var s = (ServiceConfiguration)serializer.Deserialize(XmlReader.Create(fs, settings));
+                fs.Close();
+                return s;
+            }
         }
 
         /// <summary>

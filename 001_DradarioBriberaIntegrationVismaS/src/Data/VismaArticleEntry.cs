@@ -58,11 +58,11 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
             set
             {
                 _unitId = value;
-                // ContainsKey throws on a null Id once Units is set. Unit gets the unit's Id, not
-                // its description.
+                // ContainsKey throws on a null Id once Units is set. Unit gets the unit's
+                // description, as GroupName gets the group's.
                 if (Units != null && Units.ContainsKey(_unitId))
                 {
-                    Unit = Units[_unitId].Id;
+                    Unit = Units[_unitId].Description;
                 }
                 else
                 {
@@ -145,9 +145,9 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
 
         public override int GetHashCode()
         {
-            // Prices.GetHashCode is the dictionary's reference hash, so two equal-looking entries
-            // usually hash differently. Any null string field throws here.
-            return _groupId.GetHashCode() ^ _accountId.GetHashCode() ^ ArticleNumber.GetHashCode() ^ Name.GetHashCode() ^ Description.GetHashCode() ^ Unit.GetHashCode() ^ Vat.GetHashCode() ^ Prices.GetHashCode() ^ CostPrice.GetHashCode() ^ Barcode.GetHashCode() ^ Active.GetHashCode() ^ LastModified.GetHashCode() ^ GroupName.GetHashCode() ^ SalesAccount.GetHashCode();
+            // Hashes the fields Equals compares, so equal entries hash alike. Any null string field
+            // throws here.
+            return _groupId.GetHashCode() ^ _accountId.GetHashCode() ^ ArticleNumber.GetHashCode() ^ Name.GetHashCode() ^ Description.GetHashCode() ^ Unit.GetHashCode() ^ Vat.GetHashCode() ^ CostPrice.GetHashCode() ^ Barcode.GetHashCode() ^ Active.GetHashCode() ^ LastModified.GetHashCode() ^ GroupName.GetHashCode() ^ SalesAccount.GetHashCode();
         }
 
         public override bool Equals(object obj)

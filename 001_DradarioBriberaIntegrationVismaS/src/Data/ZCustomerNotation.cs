@@ -6,6 +6,8 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
 {
     public class ZCustomerNotation
     {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
         public string CustomerId { get; set; }
         public DateTime? ReportDate { get; set; }
 
@@ -77,9 +79,10 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
                 }
                 rows.Add(row);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignore this row...
+                // ignore this row, but not unseen
+                log.Error(string.Format("Row [{0}] could not be read and is left out. Error: {1}", s, ex.Message));
             }
 
             return retval;
