@@ -68,8 +68,8 @@ namespace Tests
             string number = invoice[0].Split('\t')[0].Substring(2);
             var payments = TestHost.Table("customerpayments").Where(l => l.StartsWith("1=" + number + "\t")).ToArray();
             Assert.Equal(2, payments.Length);
-            Assert.Contains(payments, l => l.Contains("\t7=100\t11=KONT\t"));
-            Assert.Contains(payments, l => l.Contains("\t7=92.5\t11=KORT\t"));
+            Assert.Contains(payments, l => l.Contains("\t7=100\t9=Betalning Cash\t11=KONT\t"));
+            Assert.Contains(payments, l => l.Contains("\t7=92.5\t9=Betalning Card\t11=KORT\t"));
 
             var invoices = TestHost.Table("invoices");
             int zRow = Array.IndexOf(invoices, ">\t14=Kvitto: 4712, 2026-12-13 11:00:00\t19=T");

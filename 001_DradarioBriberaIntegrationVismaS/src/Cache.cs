@@ -88,11 +88,13 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		protected void SerializeToDisk()
 		{
 			string path = DataJunction.ServiceConfig.LocalDataPath;
-			FileStream fs = File.Create(path + "\\Cache.dat");
-			DataContractSerializer formatter = new DataContractSerializer(typeof(Cache));
-			Console.WriteLine("Serializing vector");
-			formatter.WriteObject(fs, this);
-			fs.Close();
+			using (FileStream fs = File.Create(path + "\\Cache.dat"))
+			{
+				DataContractSerializer formatter = new DataContractSerializer(typeof(Cache));
+				Console.WriteLine("Serializing vector");
+				formatter.WriteObject(fs, this);
+				fs.Close();
+			}
 		}
 		protected static Cache DeserializeFromDisk()
 		{
@@ -100,12 +102,14 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			{
 				string path = DataJunction.ServiceConfig.LocalDataPath;
 				DataContractSerializer formatter = new DataContractSerializer(typeof(Cache));
-				FileStream fs = File.OpenRead(path + "\\Cache.dat");
-				var load = (Cache)formatter.ReadObject(fs);
-				fs.Close();
-				fs.Dispose();
-				log.Debug("Loaded cache data from disk.");
-				return load;
+				using (FileStream fs = File.OpenRead(path + "\\Cache.dat"))
+				{
+					var load = (Cache)formatter.ReadObject(fs);
+					fs.Close();
+					fs.Dispose();
+					log.Debug("Loaded cache data from disk.");
+					return load;
+				}
 			}
 			catch (Exception ex)
 			{

@@ -259,9 +259,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
             log.Debug(string.Format("Moving to the next entry in DB: [{0}].", pData));
 
             var ret = Api.AdkNext(pData);
-            // Only return code 79 ends a walk. Every other code, including other non-zero codes,
-            // counts as a successful move.
-            return ret.lRc != 79;
+            // Any return code other than 0, such as 79 at the end, ends a walk.
+            return ret.lRc == 0;
         }
 
         /// <summary>
@@ -273,8 +272,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
             log.Debug(string.Format("Moving to the previous entry in DB: [{0}].", pData));
 
             var ret = Api.AdkPrevious(pData);
-            // Same rule as MoveNext: only 79 stops the backward walk.
-            return ret.lRc != 79;
+            // Same rule as MoveNext: any code other than 0 stops the backward walk.
+            return ret.lRc == 0;
         }
 
         /// <summary>
@@ -1339,6 +1338,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
             ret = Api.AdkSetStr(pData, 11, ref paymentType);
             VerifyError(ret, "Error setting payment type on customer payment.", pData);
 
+            var rowtext = text;
+            log.Debug("Setting payment text to " + rowtext);
+            ret = Api.AdkSetStr(pData, 9, ref rowtext);
+            VerifyError(ret, "Error setting payment text on customer payment.", pData);
+
             log.Debug("Setting payment amount to " + amount);
             ret = Api.AdkSetDouble(pData, 7, amount);
             VerifyError(ret, "Error setting header rownumber on customer payment.", pData);
@@ -1372,7 +1376,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
             log.Debug("Get rownumber of the created payment entry.");
             double rowNumber = 0;
             // The row number is read after AdkAdd, so it is the one assigned to the new entry.
-            var temp = Api.AdkGetDouble(pData, 25, ref rowNumber);
+            ret = Api.AdkGetDouble(pData, 25, ref rowNumber);
             VerifyError(ret, "Error while rownumber of customer payment.", pData);
 
             CloseDB(pData);

@@ -276,8 +276,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			// throws.
 			Regex queryRegex = new Regex(queryString);
 			int searchIndex = 0;
-			// The scan ends only when the return code is 79.
-			while (error.lRc != 79)
+			// The scan ends at the first return code other than 0, such as 79 at the end.
+			while (error.lRc == 0)
 			{
 				string idValue = new string(' ', 16);
 				Api.AdkGetStr(customerData, 0, ref idValue, 16);
@@ -514,6 +514,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				log.Debug("Visma error [OrderGet: " + orderNumber + "]: " + z);
 				result.Status = ResultStatusEnum.Error;
 				result.Message = z;
+				return result;
 			}
 			// The delivered and printed flags are cleared and saved before the rows are edited.
 			// They are set again only after the row update at the end of the loop has been saved.
@@ -622,7 +623,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			// Matching here ignores case. A null or invalid pattern throws.
 			Regex queryRegex = new Regex(queryString, RegexOptions.IgnoreCase);
 			int searchIndex = 0;
-			while (error.lRc != 79)
+			while (error.lRc == 0)
 			{
 				double orderNumberValue = 0;
 				Api.AdkGetDouble(orderData, 0, ref orderNumberValue);
@@ -1227,7 +1228,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				groupListLastRetrieve = DateTime.Now;
 				groups = new Data.GroupDictionary();
 				int searchIndex = 0;
-				while (error.lRc != 79)
+				while (error.lRc == 0)
 				{
 					string groupId = new string(' ', 6);
 					string groupDescription = new string(' ', 25);
@@ -1276,7 +1277,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				priceListLastRetrieve = DateTime.Now;
 				pricelists = new Data.PriceListDictionary();
 				int searchIndex = 0;
-				while (error.lRc != 79)
+				while (error.lRc == 0)
 				{
 					string priceListId = new string(' ', 8);
 					string priceListDescription = new string(' ', 25);
@@ -1337,7 +1338,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				accoutListLastRetrieve = DateTime.Now;
 				accounts = new Data.AccountDictionary();
 				int searchIndex = 0;
-				while (error.lRc != 79)
+				while (error.lRc == 0)
 				{
 					string accountId = new string(' ', 6);
 					string accountDescription = new string(' ', 25);
