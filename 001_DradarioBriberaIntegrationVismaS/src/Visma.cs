@@ -179,32 +179,32 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			// Any non-zero code returns Error with the Adk text and a default entry.
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 				return result;
 			}
 			// Each buffer is sized to the maximum length passed to the matching AdkGetStr; change
 			// both together.
-			string s_articleNumer = new string(' ', 16);
+			string s_articleNumber = new string(' ', 16);
 			string s_name = new string(' ', 30);
 			string s_description = new string(' ', 30);
 			string s_groupId = new string(' ', 6);
 			string s_accountId = new string(' ', 6);
 			string s_unit = new string(' ', 4);
 			string s_barcode = new string(' ', 32);
-			double d_price = new double();
-			double d_vat = new double();
+			double d_price = 0;
+			double d_vat = 0;
 			int i_last_modified = 0;
 			string s_last_modified = new string(' ', 50);
 			DateTime d_last_modified = new DateTime(1970, 1, 1);
 			double d_in_stock = 0;
 			double d_available = 0;
 			int valueInt = 0;
-			Api.AdkGetStr(articleData, 0, ref s_articleNumer, 16);
+			Api.AdkGetStr(articleData, 0, ref s_articleNumber, 16);
 			Api.AdkGetStr(articleData, 1, ref s_name, 30);
 			Api.AdkGetStr(articleData, 2, ref s_description, 30);
 			Api.AdkGetStr(articleData, 4, ref s_groupId, 6);
@@ -213,7 +213,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			Api.AdkGetStr(articleData, 67, ref s_barcode, 32);
 			Api.AdkGetBool(articleData, 6, ref valueInt);
 			// Only 1 counts as stock goods.
-			bool isStockGoods = (valueInt == 1) ? true : false;
+			bool isStockGoods = valueInt == 1;
 			Api.AdkGetDouble(articleData, 9, ref d_in_stock);
 			Api.AdkGetDouble(articleData, 10, ref d_available);
 			Api.AdkGetDouble(articleData, 45, ref d_price);
@@ -231,7 +231,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			{
 			}
 
-			result.Entry.ArticleNumber = s_articleNumer;
+			result.Entry.ArticleNumber = s_articleNumber;
 			result.Entry.Name = s_name;
 			result.Entry.Description = s_description;
 			result.Entry.GroupName = GetGroupName(s_groupId);
@@ -265,17 +265,16 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkFirst(customerData);
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 			}
 			// Matching is case-sensitive here, unlike OrderQuery. A null or invalid pattern
 			// throws.
 			Regex queryRegex = new Regex(queryString);
-			int searchIndex = 0;
 			// The scan ends at the first return code other than 0, such as 79 at the end.
 			while (error.lRc == 0)
 			{
@@ -321,7 +320,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 					result.ResultList.Add(idValue);
 				}
 				error = Api.AdkNext(customerData);
-				searchIndex++;
 			}
 			log.Debug("Retrieved customer list of #" + result.ResultList.Count + " entries.");
 			return result;
@@ -342,12 +340,12 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkFind(customerData);
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 				return result;
 			}
 			string valueString = new string(' ', 16);
@@ -508,12 +506,12 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error [OrderGet: " + orderNumber + "]: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error [OrderGet: " + orderNumber + "]: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 				return result;
 			}
 			// The delivered and printed flags are cleared and saved before the rows are edited.
@@ -542,11 +540,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				this.error = Api.AdkGetData(orderData, 103, r, ref tmpRow);
 				if (error.lRc != 0)
 				{
-					string z = new string(' ', 200);
-					int zero = 0;
-					Api.AdkGetErrorText(ref error, zero, ref z, 200);
+					string errorText = new string(' ', 200);
+					int errorType = 0;
+					Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
 					result.Status = ResultStatusEnum.Error;
-					result.Message = z;
+					result.Message = errorText;
 				}
 				// Rows whose index is not in artDic keep the delivered quantity already stored on
 				// them.
@@ -573,8 +571,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			
 			// VismaImportAsInvoice chooses "F" over "N" for field 13, which must be set before
 			// AdkAdd creates the note from the order number in field 1.
-			string X = DataJunction.ServiceConfig.VismaImportAsInvoice ? "F" : "N";
-			error = Api.AdkSetStr(invoiceData, 13, ref X);
+			string noteType = DataJunction.ServiceConfig.VismaImportAsInvoice ? "F" : "N";
+			error = Api.AdkSetStr(invoiceData, 13, ref noteType);
 			CheckForErrors("AdkSetStr:564");
 			
 			error = Api.AdkAdd(invoiceData);
@@ -613,16 +611,15 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkFirst(orderData);
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error [OrderQuery: " + queryString + "]: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error [OrderQuery: " + queryString + "]: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 			}
 			// Matching here ignores case. A null or invalid pattern throws.
 			Regex queryRegex = new Regex(queryString, RegexOptions.IgnoreCase);
-			int searchIndex = 0;
 			while (error.lRc == 0)
 			{
 				double orderNumberValue = 0;
@@ -680,7 +677,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 					result.ResultList.Add(currentEntry);
 				}
 				error = Api.AdkNext(orderData);
-				searchIndex++;
 			}
 			log.Debug("Retrieved order list of #" + result.ResultList.Count + " entries.");
 			log.Debug("OrderQuery\n" + result.ToString());
@@ -716,12 +712,12 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkFind(orderData);
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error [OrderGet: " + orderNumber + "]: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error [OrderGet: " + orderNumber + "]: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 			}
 			Api.AdkGetDouble(orderData, 0, ref orderNumberLocal);
 			string customerNumberValue = new string(' ', 16);
@@ -767,7 +763,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			result.Entry.TotalVat = totalPriceVat;
 			result.Entry.InvoiceNumber = invoiceNumber.ToString();
 			result.Entry.OrderDate = s_date;
-			result.Entry.IncludeVatOnAllArticles = allItemsIncludeVat == 0 ? false : true;
+			result.Entry.IncludeVatOnAllArticles = allItemsIncludeVat != 0;
 
 
 			double numberOfArticlesRows = 0;
@@ -781,14 +777,14 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				this.error = Api.AdkGetData(orderData, 103, r, ref tmpRow);
 				if (error.lRc != 0)
 				{
-					string z = new string(' ', 200);
-					int zero = 0;
-					Api.AdkGetErrorText(ref error, zero, ref z, 200);
+					string errorText = new string(' ', 200);
+					int errorType = 0;
+					Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
 					result.Status = ResultStatusEnum.Error;
-					result.Message = z;
+					result.Message = errorText;
 				}
-				String articleNumber1 = new String(' ', 16);
-				Api.AdkGetStr(tmpRow, 0, ref articleNumber1, 16);
+				String articleNumber = new String(' ', 16);
+				Api.AdkGetStr(tmpRow, 0, ref articleNumber, 16);
 				String articleText = new String(' ', 60);
 				Api.AdkGetStr(tmpRow, 14, ref articleText, 60);
 				double articleQuantity = 0;
@@ -813,11 +809,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 				// A row is added only when field 19 is empty and the article number is not. Rows
 				// written by AddTextRow carry "T" in field 19 and are left out.
-				if (!((orderTextColumn != "") || articleNumber1 == ""))
+				if (!((orderTextColumn != "") || articleNumber == ""))
                 {
 					result.Entry.Items.Add(new Item
 					{
-						ArticleNumber = articleNumber1,
+						ArticleNumber = articleNumber,
 						ArticleText = articleText,
 						Quantity = articleQuantity,
 						TotalPriceExlVat = articleTotalPriceExlVat,
@@ -882,30 +878,29 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 			// This count must equal nRows set on the order below; both use the same formula.
 			int rows = Api.AdkCreateDataRow(3, newOrder.Items.Count + 1 + nPlusRows); // +1 is for the header row
-			int Zl = 0;
+			int rowNumber = 0;
 			// Row 0 is always the header text, built from the caller's order number and not from
 			// the number the new order will be given.
-			AddTextRow("Följesedel #" + newOrder.OrderNumber, Zl, rows);
-			Zl++;
+			AddTextRow("Följesedel #" + newOrder.OrderNumber, rowNumber, rows);
+			rowNumber++;
 
 			if (newOrder.OrderText != null && newOrder.OrderText != "")
 			{
 				string[] textRows = newOrder.OrderText.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 				foreach (string text in textRows)
 				{
-					AddTextRow(text, Zl, rows);
-					Zl++;
+					AddTextRow(text, rowNumber, rows);
+					rowNumber++;
 				}
 			}
 
 			foreach (Item row in newOrder.Items)
 			{
-				int currentRow = Api.AdkGetDataRow(rows, Zl);
-				Zl++;
+				int currentRow = Api.AdkGetDataRow(rows, rowNumber);
+				rowNumber++;
 				string currentArticleNumber = row.ArticleNumber;
-				string currentArticleNumber1 = row.ArticleNumber;
-				error = Api.AdkSetStr(currentRow, 0, ref currentArticleNumber1);
-				CheckForErrors("artNum: [" + currentArticleNumber1 + "]");
+				error = Api.AdkSetStr(currentRow, 0, ref currentArticleNumber);
+				CheckForErrors("artNum: [" + currentArticleNumber + "]");
 
 				// Quantity and delivered quantity are both set to the full quantity, so each row
 				// is created fully delivered.
@@ -922,8 +917,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				}
 				else
 				{
-					double price2 = Math.Round(row.TotalPriceExlVat, 2);
-					error = Api.AdkSetDouble(currentRow, 5, price2);
+					price = Math.Round(row.TotalPriceExlVat, 2);
+					error = Api.AdkSetDouble(currentRow, 5, price);
 				}
 				CheckForErrors("price");
 
@@ -933,13 +928,13 @@ namespace Dradario.Bribera.Integration.Visma.Service
 					{
 						// When the customer's price list includes VAT, an amount discount is scaled
 						// by the row VAT. Example: Discount 10 with Vat 25 gives 10 × 1.25 = 12.50.
-						double discountTemp = Math.Round(row.Discount * (1 + (row.Vat / 100)), 2);
-						error = Api.AdkSetDouble(currentRow, 7, discountTemp);
+						double discount = Math.Round(row.Discount * (1 + (row.Vat / 100)), 2);
+						error = Api.AdkSetDouble(currentRow, 7, discount);
 					}
 					else
 					{
-						double discountTemp2 = Math.Round(row.Discount, 2);
-						error = Api.AdkSetDouble(currentRow, 7, discountTemp2);
+						double discount = Math.Round(row.Discount, 2);
+						error = Api.AdkSetDouble(currentRow, 7, discount);
 					}
 					// Field 8 (1 for an amount, 0 for a percent) is set only when a discount was
 					// written; rows without a discount leave fields 7 and 8 untouched.
@@ -947,27 +942,27 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				}
 				if (row.AdditionalText != null && row.AdditionalText != "")
 				{
-					// The additional text row is placed directly after its item row, and Zl
+					// The additional text row is placed directly after its item row, and rowNumber
 					// advances past it.
-					AddTextRow(row.AdditionalText, Zl, rows);
-					Zl++;
+					AddTextRow(row.AdditionalText, rowNumber, rows);
+					rowNumber++;
 				}
 			}
 			error = Api.AdkSetData(currentOrder, 103, rows);
 			CheckForErrors("setRows");
-			double nRows = (double)newOrder.Items.Count + 1 + nPlusRows;
+			double nRows = newOrder.Items.Count + 1 + nPlusRows;
 			error = Api.AdkSetDouble(currentOrder, 104, nRows);
 			CheckForErrors("nRows");
 
 			error = Api.AdkAdd(currentOrder);
 			if (error.lRc != 0)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error [OrderAdd: " + newOrder.CustomerNumber + "]: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error [OrderAdd: " + newOrder.CustomerNumber + "]: " + errorText);
 				result.Status = ResultStatusEnum.Error;
-				result.Message = z;
+				result.Message = errorText;
 			}
 			double orderNumberResult = 0.0;
 			// The order number exists only after AdkAdd, so it is read back afterwards.
@@ -1043,8 +1038,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			for (int r = 0; r < numberOfRows; r++)
 			{
 				Api.AdkGetData(invoiceData, 103, r, ref tmpRow);
-				String articleNumber1 = new String(' ', 16);
-				Api.AdkGetStr(tmpRow, 0, ref articleNumber1, 16);
+				String articleNumber = new String(' ', 16);
+				Api.AdkGetStr(tmpRow, 0, ref articleNumber, 16);
 				String articleText = new String(' ', 60);
 				Api.AdkGetStr(tmpRow, 14, ref articleText, 60);
 				double articleQuantity = 0;
@@ -1053,9 +1048,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				Api.AdkGetDouble(tmpRow, 7, ref discount);
 				double articleTotalPriceExlVat = 0;
 				Api.AdkGetDouble(tmpRow, 9, ref articleTotalPriceExlVat);
-				if (articleNumber1 != "")
+				if (articleNumber != "")
 				{
-					result.Entry.Items.Add(new Item { ArticleNumber = articleNumber1, ArticleText = articleText, Quantity = articleQuantity, TotalPriceExlVat = articleTotalPriceExlVat, Discount = discount, RowNumber = r });
+					result.Entry.Items.Add(new Item { ArticleNumber = articleNumber, ArticleText = articleText, Quantity = articleQuantity, TotalPriceExlVat = articleTotalPriceExlVat, Discount = discount, RowNumber = r });
 				}
 			}
 			log.Debug("NoteGet\n" + result.ToString());
@@ -1141,25 +1136,24 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		/// Fills one text row of the block. Null text leaves the row untouched, but callers still
 		/// advance their row index.
 		/// </summary>
-		void AddTextRow(string text, int Row, int pRows)
+		void AddTextRow(string text, int rowNumber, int pRows)
 		{
 			if (text == null)
 			{
 				return;
 			}
-			int rowIndex = Api.AdkGetDataRow(pRows, Row);
-			string S = "T";
+			int currentRow = Api.AdkGetDataRow(pRows, rowNumber);
+			string rowType = "T";
 			// Text is cut to 60 characters, the same length OrderGet reads back for field 14.
 			if (text.Length > 60)
 			{
 				text = text.Substring(0, 60);
 			}
 			// OrderGet uses the "T" in field 19 to tell text rows from article rows.
-			error = Api.AdkSetStr(rowIndex, 19, ref S);
+			error = Api.AdkSetStr(currentRow, 19, ref rowType);
 			CheckForErrors("AddTextRow1");
 
-			S = text;
-			error = Api.AdkSetStr(rowIndex, 14, ref text);
+			error = Api.AdkSetStr(currentRow, 14, ref text);
 			CheckForErrors("AddTextRow2");
 		}
 
@@ -1175,10 +1169,10 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			error = Api.AdkFind(customerData);
 			if (error.lRc != 0 /*record not found*/)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma error: " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma error: " + errorText);
 				return false;
 			}
 			string valueString = new string(' ', 16);
@@ -1217,17 +1211,16 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				error = Api.AdkFirst(groupData);
 				if (error.lRc != 0 /*record not found*/)
 				{
-					string z = new string(' ', 200);
-					int zero = 0;
-					Api.AdkGetErrorText(ref error, zero, ref z, 200);
-					log.Debug("Visma error: " + z);
+					string errorText = new string(' ', 200);
+					int errorType = 0;
+					Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+					log.Debug("Visma error: " + errorText);
 					return;
 				}
 				// The timestamp is set before the loop, so an exception during the loop still
 				// counts as a load.
 				groupListLastRetrieve = DateTime.Now;
 				groups = new Data.GroupDictionary();
-				int searchIndex = 0;
 				while (error.lRc == 0)
 				{
 					string groupId = new string(' ', 6);
@@ -1236,7 +1229,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 					Api.AdkGetStr(groupData, 1, ref groupDescription, 25);
 					groups.Add(new Data.VismaGroupEntry{Id = groupId, Description = groupDescription});
 					error = Api.AdkNext(groupData);
-					searchIndex++;
 				}
 				log.Debug("Retrieved group list of #" + groups.Keys.Count() + " entries.");
 			}
@@ -1247,7 +1239,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		/// </summary>
 		private bool VatIncluded(string priceList)
 		{
-			if (pricelists != null && pricelists.ContainsKey(priceList) && pricelists[priceList].VatIncluded == true)
+			if (pricelists != null && pricelists.ContainsKey(priceList) && pricelists[priceList].VatIncluded)
 			{
 				return true;
 			}
@@ -1268,15 +1260,14 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				error = Api.AdkFirst(pricelistData);
 				if (error.lRc != 0 /*record not found*/)
 				{
-					string z = new string(' ', 200);
-					int zero = 0;
-					Api.AdkGetErrorText(ref error, zero, ref z, 200);
-					log.Debug("Visma error: " + z);
+					string errorText = new string(' ', 200);
+					int errorType = 0;
+					Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+					log.Debug("Visma error: " + errorText);
 					return;
 				}
 				priceListLastRetrieve = DateTime.Now;
 				pricelists = new Data.PriceListDictionary();
-				int searchIndex = 0;
 				while (error.lRc == 0)
 				{
 					string priceListId = new string(' ', 8);
@@ -1294,7 +1285,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
 					pricelists.Add(new Data.VismaPriceListEntry { Id = priceListId, Description = priceListDescription, VatIncluded = vatInBool });
 					error = Api.AdkNext(pricelistData);
-					searchIndex++;
 				}
 			}
 		}
@@ -1329,15 +1319,14 @@ namespace Dradario.Bribera.Integration.Visma.Service
 				error = Api.AdkFirst(accountData);
 				if (error.lRc != 0 /*record not found*/)
 				{
-					string z = new string(' ', 200);
-					int zero = 0;
-					Api.AdkGetErrorText(ref error, zero, ref z, 200);
-					log.Debug("Visma error: " + z);
+					string errorText = new string(' ', 200);
+					int errorType = 0;
+					Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+					log.Debug("Visma error: " + errorText);
 					return;
 				}
 				accoutListLastRetrieve = DateTime.Now;
 				accounts = new Data.AccountDictionary();
-				int searchIndex = 0;
 				while (error.lRc == 0)
 				{
 					string accountId = new string(' ', 6);
@@ -1348,7 +1337,6 @@ namespace Dradario.Bribera.Integration.Visma.Service
 					Api.AdkGetStr(accountData, 2, ref salesAccount, 6);
 					accounts.Add(new Data.VismaAccountEntry { Id = accountId, Description = accountDescription, SalesAccount = salesAccount });
 					error = Api.AdkNext(accountData);
-					searchIndex++;
 				}
 				log.Debug("Retrieved acount list of #" + accounts.Keys.Count() + " entries.");
 			}
@@ -1413,11 +1401,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 			{
 				return false;
 			}
-			string z = new string(' ', 200);
-			Api.AdkGetErrorText(ref error, 0, ref z, 200);
-			log.Debug("Visma error: " + z);
+			string errorText = new string(' ', 200);
+			Api.AdkGetErrorText(ref error, 0, ref errorText, 200);
+			log.Debug("Visma error: " + errorText);
 			result.Status = ResultStatusEnum.Error;
-			result.Message = z;
+			result.Message = errorText;
 			return true;
 		}
 
@@ -1425,11 +1413,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		{
 			if (error.lRc != 0)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-				log.Debug("Visma Error: "+z);
-				throw new Exception("Error from Visma " + z);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+				log.Debug("Visma Error: "+errorText);
+				throw new Exception("Error from Visma " + errorText);
 			}
 		}
 		/// <summary>
@@ -1440,11 +1428,11 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		{
 			if (error.lRc != 0)
 			{
-				string z = new string(' ', 200);
-				int zero = 0;
-				Api.AdkGetErrorText(ref error, zero, ref z, 200);
-                log.Debug("Visma Error: " + z + " Reference: " + xtraMessage);
-				throw new Exception("Error from Visma. " + z + " Reference: " + xtraMessage);
+				string errorText = new string(' ', 200);
+				int errorType = 0;
+				Api.AdkGetErrorText(ref error, errorType, ref errorText, 200);
+                log.Debug("Visma Error: " + errorText + " Reference: " + xtraMessage);
+				throw new Exception("Error from Visma. " + errorText + " Reference: " + xtraMessage);
 			}
 		}
 		
