@@ -184,12 +184,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
         private int OpenDB(int Database)
         {
             log.Debug(string.Format("Trying to open Visma DB: [{0}].", Database));
-            var pData = 0;
             // Despite its name, this only creates a data struct for the given table number. The
             // returned handle must later be passed to CloseDB.
-            pData = Api.AdkCreateData(Database);
-
-            return pData;
+            return Api.AdkCreateData(Database);
         }
         /// <summary>
         /// Closes a database.
@@ -342,7 +339,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 LastModified = lastModifiedTime,
                 CostPrice = cost,
                 Active = true,
-                IsStockGoods = (isStockGoods == 1) ? true : false,
+                IsStockGoods = isStockGoods == 1,
                 QuantityInStock = quantityInStock,
                 QuantityReserved = quantityInReserved
             };
@@ -528,7 +525,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                     // Ends the loop after this pass. The row that triggered it is not added.
                     moreTodo = false;
                 }
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo != false);
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo);
 
             CloseDB(pData);
 
@@ -569,7 +566,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 }
 
 
-            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo != false);
+            } while (ServiceEmployer.DesiredServiceState == ServiceState.Run && MovePrevious(pData) && moreTodo);
 
             CloseDB(pData);
 
@@ -938,21 +935,21 @@ namespace Dradario.Bribera.Integration.Visma.Service
             ValidateConnection();
 
             Api.ADKERROR ret = new Api.ADKERROR();
-            var strinValue = "";
-            var strinValue2 = "";
+            var articleErrors = "";
+            var paymentErrors = "";
 
             // Both checks run before anything is written to Visma. A failure leaves Visma
             // untouched so the file can be retried after the data or config is corrected.
-            bool articlesOK = ValidateArticles(note, out strinValue);
-            bool paymentOK = ValidatePayment(note, out strinValue2);
+            bool articlesOK = ValidateArticles(note, out articleErrors);
+            bool paymentOK = ValidatePayment(note, out paymentErrors);
 
             //We have an article or payment issue, this can be corrected at a later time...
             if(!articlesOK || !paymentOK)
             {
                 file.HasImportErrors = true;
                 // Both messages are kept, articles first.
-                file.ImportErrorMessage = strinValue + strinValue2;
-                log.ErrorFormat("File {0} was not imported, because it contains data error. {1}", file.Filename, strinValue);
+                file.ImportErrorMessage = articleErrors + paymentErrors;
+                log.ErrorFormat("File {0} was not imported, because it contains data error. {1}", file.Filename, articleErrors);
 
                 return;
             }
@@ -1587,16 +1584,16 @@ namespace Dradario.Bribera.Integration.Visma.Service
             var unit = Truncate(VismaArticleEntry.Units.GetUnitId(article.Unit), 4);
             var barcode = Truncate(article.Barcode, 32);
             var cost = Math.Round(article.CostPrice, 2);
-            var forsCost = 0.0d;
+            var price = 0.0d;
             // Picks the price that includes or excludes VAT to match the configured price list.
             // article.Prices must hold an entry for that list.
             if(pList.IsVatIncluded(DataJunction.ServiceConfig.VismaPriceList))
             {
-                forsCost = article.Prices[DataJunction.ServiceConfig.VismaPriceList].IncVat;
+                price = article.Prices[DataJunction.ServiceConfig.VismaPriceList].IncVat;
             }
             else
             {
-                forsCost = article.Prices[DataJunction.ServiceConfig.VismaPriceList].ExVat;
+                price = article.Prices[DataJunction.ServiceConfig.VismaPriceList].ExVat;
             }
 
             var tmpErr = Api.AdkSetStr(pData, 1, ref name);
@@ -1619,8 +1616,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
             tmpErr = Api.AdkSetDouble(pData, 46, cost);
             VerifyError(tmpErr, string.Format("Error while setting purchase price to [{0}].", cost), pData);
 
-            tmpErr = Api.AdkSetDouble(pData, 45, forsCost);
-            VerifyError(tmpErr, string.Format("Error while setting price to [{0}].", forsCost), pData);
+            tmpErr = Api.AdkSetDouble(pData, 45, price);
+            VerifyError(tmpErr, string.Format("Error while setting price to [{0}].", price), pData);
 
         }
 
