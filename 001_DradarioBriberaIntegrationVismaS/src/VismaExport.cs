@@ -106,18 +106,16 @@ namespace Dradario.Bribera.Integration.Visma.Service
 
         public void Connect()
         {
-            Api.ADKERROR error = new Api.ADKERROR();
-
             // Both paths are passed by ref, so the API call may change the stored values.
-            error = Api.AdkOpen(ref sysPath, ref sysFtg);
+            Api.ADKERROR error = Api.AdkOpen(ref sysPath, ref sysFtg);
             if (error.lRc != 0)
             {
                 log.Debug("Connectiong to Visma using syspath: " + sysPath + " and ftgpath: " + sysFtg);
                 // The error text buffer is preallocated to 200 characters because the API writes
                 // into it in place. The thrown message may keep trailing padding.
                 string errText = new String(' ', 200);
-                int bBufflen = 0;
-                Api.AdkGetErrorText(ref error, bBufflen, ref errText, 200);
+                int errorType = 0;
+                Api.AdkGetErrorText(ref error, errorType, ref errText, 200);
                 log.Info("Error: " + errText);
                 throw new Exception(errText);
             }
@@ -371,7 +369,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
                     log.Debug("Loaded " + newArt.Describe());
                 }
                 while (
-                    MoveNext(myData) == true && ServiceEmployer.DesiredServiceState == ServiceState.Run
+                    MoveNext(myData) && ServiceEmployer.DesiredServiceState == ServiceState.Run
                 );
                 CloseDB(myData);
             }
@@ -452,8 +450,7 @@ namespace Dradario.Bribera.Integration.Visma.Service
         /// <returns>Datapointer to current struct</returns>
         private int OpenDB(int Database)
         {
-            int pData = 0; //Pointer till strukturen i adkminimal.dll, kan inte vara 0 om den ska fungera sen
-            pData = Api.AdkCreateData(Database);
+            int pData = Api.AdkCreateData(Database); //Pointer till strukturen i adkminimal.dll, kan inte vara 0 om den ska fungera sen
             log.Debug("OpenDb #" + Database.ToString() + ". Got datapointer: " + pData.ToString());
             return pData;
         }
@@ -468,8 +465,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
             if (retur.lRc != 0)
             {
                 string errText = new String(' ', 200);
-                int bBufflen = 0;
-                Api.AdkGetErrorText(ref retur, bBufflen, ref errText, 200);
+                int errorType = 0;
+                Api.AdkGetErrorText(ref retur, errorType, ref errText, 200);
                 throw new Exception(errText);
             }
         }
@@ -484,8 +481,8 @@ namespace Dradario.Bribera.Integration.Visma.Service
             if (retur.lRc != 0)
             {
                 string errText = new String(' ', 200);
-                int bBufflen = 0;
-                Api.AdkGetErrorText(ref retur, bBufflen, ref errText, 200);
+                int errorType = 0;
+                Api.AdkGetErrorText(ref retur, errorType, ref errText, 200);
                 throw new Exception(errText);
             }
         }
