@@ -14,9 +14,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private DataJunction sharedData;
 
-        public DataServiceWorker(DataJunction shD)
+        public DataServiceWorker(DataJunction sharedData)
         {
-            this.sharedData = shD;
+            this.sharedData = sharedData;
         }
 
         public override void RequestStop()
@@ -33,29 +33,29 @@ namespace Dradario.Bribera.Integration.Visma.Service
         {
             string host = String.Format("net.tcp://{0}:{1}/VismaIntegrationService", sharedData.Config.DataServiceHost, sharedData.Config.DataServicePort);
 
-            ServiceHost sh = null;
+            ServiceHost serviceHost = null;
 
             try
             {
                 log.Debug("Using url: " + host);
 
-                Uri u = new Uri(host);
-                NetTcpBinding tcpB = new NetTcpBinding();                
+                Uri uri = new Uri(host);
+                NetTcpBinding binding = new NetTcpBinding();                
 
                 log.Debug("Setting MaxReceivedMessageSize to " + ConfigurationManager.AppSettings["DataServiceMaxReceivedMessageSize"]);
-                tcpB.MaxReceivedMessageSize = long.Parse(ConfigurationManager.AppSettings["DataServiceMaxReceivedMessageSize"]);
+                binding.MaxReceivedMessageSize = long.Parse(ConfigurationManager.AppSettings["DataServiceMaxReceivedMessageSize"]);
                 log.Debug("Setting MaxBufferSize to " + ConfigurationManager.AppSettings["DataServiceMaxBufferSize"]);
-                tcpB.MaxBufferSize = int.Parse(ConfigurationManager.AppSettings["DataServiceMaxBufferSize"]);
+                binding.MaxBufferSize = int.Parse(ConfigurationManager.AppSettings["DataServiceMaxBufferSize"]);
                 log.Debug("Setting SendTimeout to " + ConfigurationManager.AppSettings["DataServiceSendTimeout"]);
-                tcpB.SendTimeout = TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["DataServiceSendTimeout"]));
+                binding.SendTimeout = TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["DataServiceSendTimeout"]));
                 log.Debug("Setting ReceiveTimeout to " + ConfigurationManager.AppSettings["DataServiceReceiveTimeout"]);
-                tcpB.ReceiveTimeout = TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["DataServiceReceiveTimeout"]));
+                binding.ReceiveTimeout = TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["DataServiceReceiveTimeout"]));
 
-                tcpB.Security.Mode = SecurityMode.None;
+                binding.Security.Mode = SecurityMode.None;
 
-                sh = new ServiceHost(typeof(VismaIntegrationService), u);
-                sh.AddServiceEndpoint(typeof(IVismaIntegrationService), tcpB, u);
-                sh.Open();
+                serviceHost = new ServiceHost(typeof(VismaIntegrationService), uri);
+                serviceHost.AddServiceEndpoint(typeof(IVismaIntegrationService), binding, uri);
+                serviceHost.Open();
 
                 log.Debug("DataService is open and available for messages.");
             }
@@ -64,16 +64,16 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 throw new Exception("Cannot bind service to " + host + ". Application will terminate. Error: " + ex.Message);
             }
 
-            Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj = new Dradario.Bribera.Integration.Visma.Service.Visma(this.sharedData);
+            Visma.VismaObj = new Visma(this.sharedData);
 
             try
             {
-                Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj.Connect();
+                Visma.VismaObj.Connect();
             }
             catch (Exception ex)
             {
                 log.Error("Cannot connect to Visma. DataService is closed. Error: " + ex.Message);
-                sh.Close();
+                serviceHost.Close();
             }
 
             while (ServiceEmployer.DesiredServiceState == ServiceState.Run)
@@ -81,9 +81,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
                 Thread.Sleep(1000);
             }
 
-            sh.Close();
+            serviceHost.Close();
 
-            Dradario.Bribera.Integration.Visma.Service.Visma.VismaObj.Disconnect();
+            Visma.VismaObj.Disconnect();
 
             Connector connector = Connector.Connect();
             connector.Disconnect();

@@ -14,9 +14,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private DataJunction sharedData;
 
-        public ImportSlipWorker(DataJunction shD)
+        public ImportSlipWorker(DataJunction sharedData)
         {
-            this.sharedData = shD;
+            this.sharedData = sharedData;
         }
 
         public override void RequestStop()

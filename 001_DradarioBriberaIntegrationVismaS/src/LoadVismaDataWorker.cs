@@ -11,9 +11,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private DataJunction sharedData;
 
-        public LoadVismaDataWorker(DataJunction shD)
+        public LoadVismaDataWorker(DataJunction sharedData)
         {
-            this.sharedData = shD;
+            this.sharedData = sharedData;
         }
 
         public override void RequestStop()

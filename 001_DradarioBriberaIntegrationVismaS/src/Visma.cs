@@ -61,9 +61,9 @@ namespace Dradario.Bribera.Integration.Visma.Service
 		#endregion Properties
 
 		#region Constructors
-		public Visma(DataJunction shD)
+		public Visma(DataJunction sharedData)
 		{
-			sharedData = shD;
+			this.sharedData = sharedData;
 			UsePriceList = sharedData.Config.VismaPriceList;
 			articleNumberFilter = sharedData.Config.FilterArticleNumber;
 			articleNameFilter = sharedData.Config.FilterArticleName;
