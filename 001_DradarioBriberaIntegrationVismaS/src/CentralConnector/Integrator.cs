@@ -220,7 +220,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
         protected VismaArticleEntry LoadVismaArticle(string artNum)
         {
             // 1970-01-01 is the floor, so with no price changes the article's own time stands.
-            DateTime LatestPriceChanged = new DateTime(1970, 1, 1, 0, 0, 0);
+            DateTime latestPriceChanged = new DateTime(1970, 1, 1, 0, 0, 0);
             ArticleDictionary found = new ArticleDictionary();
             foreach (KeyValuePair<string, VismaPriceListEntry> priceList in priceLists)
             {
@@ -228,7 +228,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
                 {
                     found = con.FindArticle(artNum, found, priceList.Value);
                     DateTime time = con.GetPriceChangedTime(artNum, priceList.Value);
-                    if (LatestPriceChanged < time) LatestPriceChanged = time;
+                    if (latestPriceChanged < time) latestPriceChanged = time;
                 }
                 catch (Exception exc)
                 {
@@ -238,9 +238,9 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             }
             if (found.ContainsKey(artNum.ToLower()))
             {
-                if (found[artNum.ToLower()].LastModified < LatestPriceChanged)
+                if (found[artNum.ToLower()].LastModified < latestPriceChanged)
                 {
-                    found[artNum.ToLower()].LastModified = LatestPriceChanged;
+                    found[artNum.ToLower()].LastModified = latestPriceChanged;
                 }
                 return found[artNum.ToLower()];
             }
@@ -254,13 +254,13 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
         protected List<string> GetUpdatedArticlesList()
         {
             if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return new List<string>();
-            List<string> ArtList = GetUpdatedCentralArticleList(LastUpdate);
-            List<string> ArtList2 = GetUpdatedVismaArticlesList(LastUpdate);
-            foreach (string vismaArt in ArtList2)
+            List<string> articles = GetUpdatedCentralArticleList(LastUpdate);
+            List<string> vismaArticles = GetUpdatedVismaArticlesList(LastUpdate);
+            foreach (string vismaArt in vismaArticles)
             {
-                if (!ArtList.Contains(vismaArt)) ArtList.Add(vismaArt);
+                if (!articles.Contains(vismaArt)) articles.Add(vismaArt);
             }
-            return ArtList;
+            return articles;
         }
 
         protected List<string> GetUpdatedCentralArticleList(DateTime lastUpdate)
@@ -271,21 +271,21 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
 
         protected List<string> GetUpdatedVismaArticlesList(DateTime lastUpdate)
         {
-            List<string> ArtList = new List<string>();
-            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return ArtList;
-            ArtList = con.GetArticleListOfPriceChangedArticles(lastUpdate);
+            List<string> articles = new List<string>();
+            if (ServiceEmployer.DesiredServiceState != ServiceState.Run) return articles;
+            articles = con.GetArticleListOfPriceChangedArticles(lastUpdate);
             // Adds articles changed on the configured main price list, read with VAT excluded, to
             // the price-changed ones.
             VismaPriceListEntry mainPricelist = new VismaPriceListEntry() {
                 Id = DataJunction.ServiceConfig.VismaPriceList,
                 VatIncluded = false
             };
-            List<string> ArtList3 = con.GetChangedVismaArticles(mainPricelist, lastUpdate);
-            foreach (string art in ArtList3)
+            List<string> mainPriceListArticles = con.GetChangedVismaArticles(mainPricelist, lastUpdate);
+            foreach (string art in mainPriceListArticles)
             {
-                if (!ArtList.Contains(art)) ArtList.Add(art);
+                if (!articles.Contains(art)) articles.Add(art);
             }
-            return ArtList;
+            return articles;
         }
 
         /// <summary>

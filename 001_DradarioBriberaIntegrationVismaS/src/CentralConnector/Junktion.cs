@@ -65,8 +65,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
 
         public bool Ping()
         {
-            bool res = Connect();
-            return res;
+            return Connect();
         }
 
         public List<string> GetUpdatedArticles(DateTime updatedAfter)

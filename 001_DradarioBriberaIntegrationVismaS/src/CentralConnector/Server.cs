@@ -111,7 +111,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             res.Message = "Unable to connect to Central.";
             // A failed call still returns a non-null Article. Junktion.GetArticle discards it
             // because the status is not Ok.
-            res.Article = new Dradario.Lagerkoll.CentralServiceLibrary.ArticleEntry();
+            res.Article = new ArticleEntry();
             try {
                 log.Debug("Loading article from Central: "+articleNumber);
                 res = this.service.GetArticle(this.Username, this.Password, articleNumber);
@@ -133,7 +133,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             return entry;
         }
 
-        public UpdateArticleResult UpdateArticle(Dradario.Lagerkoll.CentralServiceLibrary.ArticleEntry entry)
+        public UpdateArticleResult UpdateArticle(ArticleEntry entry)
         {
             UpdateArticleResult res = new UpdateArticleResult();
             res.Status = ResultStatusEnum.Error;
@@ -146,7 +146,7 @@ namespace Dradario.Bribera.Integration.Visma.Service.CentralConnector
             return res;
         }
 
-        public AddArticleResult AddArticle(Dradario.Lagerkoll.CentralServiceLibrary.ArticleEntry entry)
+        public AddArticleResult AddArticle(ArticleEntry entry)
         {
             AddArticleResult res = new AddArticleResult();
             res.Status = ResultStatusEnum.Error;
