@@ -284,8 +284,7 @@ namespace Dradario.Bribera.Integration.Visma
             accList.Add(ac2);
             accList.Add(ac3);
 
-            // Writes a template in which "val" marks values to fill in. 2147483647L equals
-            // int.MaxValue, matching CentralMaxBufferSize.
+            // Writes a template in which "val" marks values to fill in.
             var ns = new ServiceConfiguration()
             {
                 AccountTranslation = new List<AccountMapping>(),
@@ -331,7 +330,7 @@ namespace Dradario.Bribera.Integration.Visma
                 DataServiceHost = "127.0.0.1",
                 DataServicePort = "2202",
                 CentralMaxBufferSize = int.MaxValue,
-                CentralMaxReceivedMessageSize = 2147483647L,
+                CentralMaxReceivedMessageSize = int.MaxValue,
                 CentralPassword = "val",
                 CentralServerName = "central.posvendor.example",
                 CentralServicePort = 80,
