@@ -45,12 +45,6 @@ namespace Dradario.Bribera.Integration.Visma.Service.Data
             string url = string.Format("ftp://{0}/{1}", ftpUrl, toBriberaPath);
             log.Info("Going to save all articles as serialized XML on FTP server: " + url);
 
-            var f2 = (FtpWebRequest) WebRequest.Create(url);
-            f2.Method = WebRequestMethods.Ftp.UploadFile;
-            f2.UsePassive = true;
-            f2.Credentials = new NetworkCredential(ftpUser, ftpPass);
-            f2.UseBinary = false;
-
             int fileNum = 0;
             int artNum = 0;
 
