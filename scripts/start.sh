@@ -15,4 +15,4 @@ trap stop_hosts EXIT
 start_ftp "$run" 2121
 start_central "$run" 8090
 echo "Scratch folder: $run (FTP files under $run/ftp, the Visma company under $run/company)"
-mono 001_DradarioBriberaIntegrationVismaS/bin/Debug/net48/ISUInVisma.exe -d --config="$run/ServiceConfig.xml"
+mono Dradario.Bribera.Integration.Visma/bin/Debug/net48/ISUInVisma.exe -d --config="$run/ServiceConfig.xml"

@@ -11,7 +11,7 @@ namespace Tests
     {
         static string Exe
         {
-            get { return Path.Combine(TestHost.Repo, "001_DradarioBriberaIntegrationVismaS/bin/Debug/net48/ISUInVisma.exe"); }
+            get { return Path.Combine(TestHost.Repo, "Dradario.Bribera.Integration.Visma/bin/Debug/net48/ISUInVisma.exe"); }
         }
 
         static Process Start(string program, string args, string dir)
