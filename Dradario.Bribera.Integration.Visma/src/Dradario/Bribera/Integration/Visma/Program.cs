@@ -285,7 +285,7 @@ namespace Dradario.Bribera.Integration.Visma
             accList.Add(ac3);
 
             // Writes a template in which "val" marks values to fill in.
-            var ns = new ServiceConfiguration()
+            var config = new ServiceConfiguration()
             {
                 AccountTranslation = new List<AccountMapping>(),
                 FilterAccountId = "val",
@@ -340,7 +340,7 @@ namespace Dradario.Bribera.Integration.Visma
                 EnableCentralIntegration = false
             };
 
-            ServiceConfiguration.Store(ns, filename);
+            ServiceConfiguration.Store(config, filename);
         }
 
         private static void PrintUsage()
@@ -363,7 +363,7 @@ namespace Dradario.Bribera.Integration.Visma
 
         private static void StartAsConsole(string configFile)
         {
-            var ns = new ServiceEmployer(configFile);
+            var employer = new ServiceEmployer(configFile);
             log.Info("Starting in Console mode.");
             log.Info("Using configuration file: " + configFile);
 
@@ -372,13 +372,13 @@ namespace Dradario.Bribera.Integration.Visma
                 "* Press any key to terminate program. *" + Environment.NewLine +
                 "***************************************" + Environment.NewLine);
 
-            ns.Start();
+            employer.Start();
 
             // Blocks until a key is pressed. Throws InvalidOperationException when console input
             // is redirected.
             System.Console.ReadKey(true);
 
-            ns.Stop();
+            employer.Stop();
 
             log.Info("Program stop");
         }
